@@ -17,6 +17,7 @@ using System.Windows.Forms;
 [assembly: AssemblyTitle("CalibLightControl")]
 [assembly: AssemblyProduct("CalibLightControl")]
 [assembly: AssemblyVersion("1.3.3.0")]
+[assembly: System.Runtime.CompilerServices.InternalsVisibleTo("CalibLightControl.Tests")]
 
 namespace CalibLightControl
 {
