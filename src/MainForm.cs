@@ -564,7 +564,7 @@ public class MainForm : Form
         await QueryAsync(":IDE3;#", false);
         if (fwDescription != null
             && fwDescription.IndexOf("Calibration module", StringComparison.OrdinalIgnoreCase) >= 0)
-            LogError(Lang.T("IsCalibrex4"));
+            LogError(Lang.T("IsTormerel4"));
         await ReadStateAsync(false);
         // Poll léger : suit la position changée hors de l'application.
         pollTimer.Start();

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Runtime.CompilerServices;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Forms;
@@ -61,12 +62,12 @@ namespace CalibLightControl.Tests
             if (!done.Task.Wait(timeoutSeconds * 1000)) throw new TimeoutException("UI test did not finish");
         }
 
-        public static async Task Until(Func<bool> condition, int timeoutMs = 15000)
+        public static async Task Until(Func<bool> condition, int timeoutMs = 15000, [CallerFilePath] string file = "", [CallerLineNumber] int line = 0)
         {
             DateTime end = DateTime.UtcNow.AddMilliseconds(timeoutMs);
             while (!condition())
             {
-                if (DateTime.UtcNow > end) throw new TimeoutException("condition not met");
+                if (DateTime.UtcNow > end) throw new TimeoutException("not met: " + Path.GetFileName(file) + ":" + line);
                 await Task.Delay(50);
             }
         }
@@ -81,20 +82,34 @@ namespace CalibLightControl.Tests
             return (T)o.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(o);
         }
 
-        /// <summary>Clicks later, from the message loop, so a modal box it opens does not block the test.</summary>
-        public static void Click(Control c)
+        /// <summary>
+        /// Clicks later, from the message loop, so a modal box it opens does not block the test. The
+        /// control's tab is brought to the front first, as a user does.
+        /// </summary>
+        public static void Click(Control root, string name)
         {
+            Control c = root.Controls.Find(name, true).Single();
+            for (Control p = c.Parent; p != null; p = p.Parent)
+                if (p is TabPage) ((TabControl)p.Parent).SelectedTab = (TabPage)p;
             c.BeginInvoke(new Action(() => ((IButtonControl)c).PerformClick()));
         }
 
+        /// <summary>Calls a private handler or method of the form, as its event would.</summary>
+        public static object Call(object o, string method, params object[] args)
+        {
+            return o.GetType().GetMethod(method, BindingFlags.NonPublic | BindingFlags.Instance, null,
+                args.Select(a => a.GetType()).ToArray(), null).Invoke(o, args);
+        }
+
         /// <summary>The open message box's text, after answering it with the given result.</summary>
-        public static async Task<string> Answer(DialogResult result = DialogResult.OK, int timeoutMs = 15000)
+        public static async Task<string> Answer(DialogResult result = DialogResult.OK, int timeoutMs = 15000, [CallerLineNumber] int line = 0)
         {
             Form box = null;
-            await Until(() => (box = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.GetType().Name == "MessageBoxForm")) != null, timeoutMs);
+            await Until(() => (box = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.GetType().Name == "MessageBoxForm" && f.Visible)) != null, timeoutMs, "box", line);
             string text = (string)box.GetType().GetField("msgbox_text", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(box);
+            await Task.Delay(100);
             box.DialogResult = result;
-            await Until(() => !box.Visible);
+            await Until(() => !box.Visible, 5000, "box closed", line);
             return text;
         }
 
@@ -103,6 +118,32 @@ namespace CalibLightControl.Tests
             var f = new MainForm();
             f.Show();
             return f;
+        }
+
+        /// <summary>The main window as Program creates it, closed (and its link with it) at the end.</summary>
+        public static void WithMainForm(Func<MainForm, Task> body, int timeoutSeconds = 120)
+        {
+            Run(async () =>
+            {
+                MainForm f = NewMainForm();
+                try { await body(f); }
+                finally { f.Close(); }
+            }, timeoutSeconds);
+        }
+
+        /// <summary>Connects with the link saved in settings.ini and waits for the state read.</summary>
+        public static async Task Connect(MainForm f)
+        {
+            int before = Count(Console(f), "< :CFIL;");
+            Click(f, "btnConnect");
+            await Until(() => Count(Console(f), "< :CFIL;") > before);
+        }
+
+        public static int Count(string text, string part)
+        {
+            int n = 0;
+            for (int at = text.IndexOf(part); at >= 0; at = text.IndexOf(part, at + 1)) n++;
+            return n;
         }
 
         public static string Console(MainForm f) { return Find<RichTextBox>(f, "rtbConsole").Text; }

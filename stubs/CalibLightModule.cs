@@ -1,0 +1,304 @@
+// Module stand-in, not part of the program: plays the CalibLight module (an Arduino Nano 33 IoT
+// firmware) for CalibLight Control, which cannot reach a real one here. It keeps the module's state
+// and computes every answer from the frames it receives, over a pseudo-terminal linked as a serial
+// port (lines ending in \n) and over TCP (one frame per connection, the answer, then close).
+// Control lines on standard input: unplug, plug (the USB port), silent, answer (WiFi), quit.
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using System.Runtime.InteropServices;
+using System.Text;
+using System.Threading;
+
+namespace CalibLightStub
+{
+    /// <summary>The module's state and its command set (Lang.cs "HelpText").</summary>
+    internal sealed class Module
+    {
+        public string Version = "1.5.0", Protocol = "3", Description = "CalibLight - Arduino nano 33 IoT";
+        public int Mode = 2, OpenAngle = 30, CloseAngle = 150, Position, ServoAngle = 150;
+        public double Temperature = 21.5;
+        public int MoveMs = 300;
+        private readonly object gate = new object();
+
+        /// <summary>The lines sent back for one frame: log lines first, the answer frame last.</summary>
+        public List<string> Handle(string frame)
+        {
+            var output = new List<string>();
+            string f = frame.Trim();
+            // the firmware ignores frames shorter than 6 characters and anything not starting with ':'
+            if (f.Length < 6 || !f.StartsWith(":")) return output;
+            string body = f.Substring(1).TrimEnd('#').TrimEnd(';');
+            string[] p = body.Split(';');
+            lock (gate) output.Add(Answer(p[0], p, output));
+            return output;
+        }
+
+        private static int? Int(string[] p, int i)
+        {
+            int v;
+            return p.Length > i && int.TryParse(p[i], NumberStyles.Integer, CultureInfo.InvariantCulture, out v) ? (int?)v : null;
+        }
+
+        private static bool Allowed(int position, int mode)
+        {
+            if (position == 2 || position == 3) return mode == 2;
+            if (position == 5) return mode == 1;
+            return true;
+        }
+
+        private void Move(int angle, List<string> log)
+        {
+            log.Add("servos " + ServoAngle + " -> " + angle);
+            Thread.Sleep(MoveMs);
+            ServoAngle = angle;
+        }
+
+        private string Answer(string code, string[] p, List<string> log)
+        {
+            int? n = Int(p, 1);
+            if (code.Length == 4 && code.StartsWith("FIL") && code[3] >= '0' && code[3] <= '5')
+            {
+                int pos = code[3] - '0';
+                if (!Allowed(pos, Mode)) return ":IMES;position " + pos + " non permise en mode " + Mode + ";#";
+                if (pos == 1 && n.HasValue) log.Add("neon " + n.Value + " s");
+                Move(pos == 0 ? CloseAngle : OpenAngle, log);
+                Position = pos;
+                return ":CFIL;" + pos + ";#";
+            }
+            switch (code)
+            {
+                case "CFIL": return ":CFIL;" + Position + ";#";
+                case "IVE3": return ":WVE3;" + Version + ";" + Protocol + ";#";
+                case "IDE3": return ":WDE3;" + Description + ";#";
+                case "CTEM": return ":CTEM;" + Temperature.ToString("0.0", CultureInfo.InvariantCulture) + ";#";
+                case "CGMO": return ":CRMO;" + Mode + ";#";
+                case "CGAO": return ":CRAO;" + OpenAngle.ToString("000") + ";#";
+                case "CGAF": return ":CRAF;" + CloseAngle.ToString("000") + ";#";
+                case "CSMO":
+                    if (n == null || n < 1 || n > 3) return ":IMES;mode NO VALID;#";
+                    Mode = n.Value;
+                    return ":IMES;mode " + Mode + " enregistre;#";
+                case "CSAO":
+                case "CSAF":
+                    if (n == null || n < 1 || n > 179) return ":IMES;angle NO VALID;#";
+                    if (code == "CSAO") OpenAngle = n.Value; else CloseAngle = n.Value;
+                    return ":IMES;angle " + (code == "CSAO" ? "ouvert " : "ferme ") + n.Value + " enregistre;#";
+                case "CSPO":
+                    if (n == null || n < 0 || n > 180) return ":CSPO;NO;" + (p.Length > 1 ? p[1] : "") + ";#";
+                    Move(n.Value, log);
+                    return ":CSPO;" + n.Value.ToString("000") + ";#";
+            }
+            return ":IMES;commande inconnue " + code + ";#";
+        }
+    }
+
+    /// <summary>The USB port: a pseudo-terminal whose slave is linked under the port's name.</summary>
+    internal sealed class SerialEnd
+    {
+        private readonly string link;
+        private readonly Module module;
+        private int master = -1, slave = -1;
+        private volatile bool open;
+        private Thread reader;
+
+        public SerialEnd(string link, Module module) { this.link = link; this.module = module; }
+
+        public void Plug()
+        {
+            if (open) return;
+            master = Libc.posix_openpt(Libc.O_RDWR | Libc.O_NOCTTY);
+            if (master < 0 || Libc.grantpt(master) != 0 || Libc.unlockpt(master) != 0) throw new IOException("no pty");
+            string name = Marshal.PtrToStringAnsi(Libc.ptsname(master));
+            // The stand-in keeps the slave open too (raw, no echo), so the master never sees a hangup
+            // when the program closes the port.
+            slave = Libc.open(name, Libc.O_RDWR | Libc.O_NOCTTY);
+            var tio = new byte[256];
+            Libc.tcgetattr(slave, tio); Libc.cfmakeraw(tio); Libc.tcsetattr(slave, 0, tio);
+            Libc.unlink(link);
+            if (Libc.symlink(name, link) != 0) throw new IOException("cannot link " + link);
+            open = true;
+            var fd = master;
+            reader = new Thread(() => ReadLoop(fd)) { IsBackground = true };
+            reader.Start();
+            Console.WriteLine("serial: " + link + " -> " + name);
+        }
+
+        /// <summary>The port goes away: the program's reads fail as for a pulled cable.</summary>
+        public void Unplug()
+        {
+            if (!open) return;
+            open = false;
+            Libc.unlink(link);
+            if (reader != null) reader.Join(1000);
+            Libc.close(master); Libc.close(slave);
+            master = slave = -1;
+            Console.WriteLine("serial: " + link + " removed");
+        }
+
+        private void ReadLoop(int fd)
+        {
+            var line = new List<byte>();
+            var buf = new byte[512];
+            var pfd = new Libc.PollFd { fd = fd, events = Libc.POLLIN };
+            while (open)
+            {
+                if (Libc.poll(ref pfd, 1, 100) <= 0 || (pfd.revents & Libc.POLLIN) == 0) continue;
+                int n = (int)Libc.read(fd, buf, (IntPtr)buf.Length);
+                if (n <= 0) { Thread.Sleep(50); continue; }
+                for (int i = 0; i < n; i++)
+                {
+                    if (buf[i] != (byte)'\n') { line.Add(buf[i]); continue; }
+                    string frame = Encoding.UTF8.GetString(line.ToArray()).Trim('\r', ' ');
+                    line.Clear();
+                    // the firmware runs at 115200 baud: at another speed the port carries garbage
+                    var tio = new byte[256];
+                    Libc.tcgetattr(fd, tio);
+                    if (Libc.cfgetospeed(tio) != Libc.B115200) continue;
+                    foreach (string answer in module.Handle(frame))
+                    {
+                        byte[] data = Encoding.UTF8.GetBytes(answer + "\r\n");
+                        if (open) Libc.write(fd, data, (IntPtr)data.Length);
+                    }
+                }
+            }
+        }
+    }
+
+    /// <summary>The WiFi side: one frame per TCP connection, answered with the answer frame only.</summary>
+    internal sealed class TcpEnd
+    {
+        private readonly Module module;
+        private readonly int port;
+        private TcpListener listener;
+
+        public TcpEnd(int port, Module module) { this.port = port; this.module = module; }
+
+        /// <summary>Listens on the module's current address.</summary>
+        public void Start(IPAddress address)
+        {
+            Stop();
+            var l = new TcpListener(address, port);
+            l.Server.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
+            l.Start();
+            listener = l;
+            new Thread(() => AcceptLoop(l)) { IsBackground = true }.Start();
+            Console.WriteLine("tcp: " + address + ":" + port);
+        }
+
+        /// <summary>Stops answering: connections are refused until Start.</summary>
+        public void Stop()
+        {
+            var l = listener;
+            listener = null;
+            if (l != null) l.Stop();
+        }
+
+        private void AcceptLoop(TcpListener l)
+        {
+            while (true)
+            {
+                TcpClient c;
+                try { c = l.AcceptTcpClient(); } catch { return; }
+                new Thread(() => Serve(c)) { IsBackground = true }.Start();
+            }
+        }
+
+        private void Serve(TcpClient c)
+        {
+            using (c)
+            {
+                try
+                {
+                    var s = c.GetStream();
+                    s.ReadTimeout = 5000;
+                    var got = new MemoryStream();
+                    int b;
+                    while ((b = s.ReadByte()) >= 0 && b != '\n') got.WriteByte((byte)b);
+                    List<string> lines = module.Handle(Encoding.UTF8.GetString(got.ToArray()));
+                    if (lines.Count == 0) return;
+                    byte[] data = Encoding.UTF8.GetBytes(lines[lines.Count - 1] + "\r\n");
+                    s.Write(data, 0, data.Length);
+                }
+                catch (IOException) { }
+            }
+        }
+    }
+
+    internal static class Libc
+    {
+        public const int O_RDWR = 2, O_NOCTTY = 0x100;
+        public const short POLLIN = 1;
+        public const uint B115200 = 4098;
+        [StructLayout(LayoutKind.Sequential)]
+        public struct PollFd { public int fd; public short events, revents; }
+        [DllImport("libc", SetLastError = true)] public static extern int posix_openpt(int flags);
+        [DllImport("libc")] public static extern int grantpt(int fd);
+        [DllImport("libc")] public static extern int unlockpt(int fd);
+        [DllImport("libc")] public static extern IntPtr ptsname(int fd);
+        [DllImport("libc", SetLastError = true)] public static extern int open(string path, int flags);
+        [DllImport("libc")] public static extern int close(int fd);
+        [DllImport("libc", SetLastError = true)] public static extern IntPtr read(int fd, byte[] buf, IntPtr count);
+        [DllImport("libc", SetLastError = true)] public static extern IntPtr write(int fd, byte[] buf, IntPtr count);
+        [DllImport("libc")] public static extern int poll(ref PollFd fds, uint n, int timeoutMs);
+        [DllImport("libc")] public static extern int tcgetattr(int fd, byte[] termios);
+        [DllImport("libc")] public static extern int tcsetattr(int fd, int when, byte[] termios);
+        [DllImport("libc")] public static extern void cfmakeraw(byte[] termios);
+        [DllImport("libc")] public static extern uint cfgetospeed(byte[] termios);
+        [DllImport("libc")] public static extern int symlink(string target, string link);
+        [DllImport("libc")] public static extern int unlink(string path);
+    }
+
+    internal static class Program
+    {
+        /// <summary>
+        /// Options: --serial PATH (default /dev/ttyACM0, "none" for no port), --ap IP (its access-point
+        /// address, where it answers over WiFi), --port N (TCP, default 80), --version V,
+        /// --description TEXT, --mode N, --move-ms N.
+        /// </summary>
+        private static int Main(string[] args)
+        {
+            var module = new Module();
+            string serial = "/dev/ttyACM0";
+            IPAddress ap = null;
+            int tcpPort = 80;
+            for (int i = 0; i + 1 < args.Length; i += 2)
+            {
+                string v = args[i + 1];
+                switch (args[i])
+                {
+                    case "--serial": serial = v; break;
+                    case "--ap": ap = IPAddress.Parse(v); break;
+                    case "--port": tcpPort = int.Parse(v); break;
+                    case "--version": module.Version = v; break;
+                    case "--description": module.Description = v; break;
+                    case "--mode": module.Mode = int.Parse(v); break;
+                    case "--move-ms": module.MoveMs = int.Parse(v); break;
+                    default: Console.Error.WriteLine("unknown option " + args[i]); return 2;
+                }
+            }
+            SerialEnd port = serial == "none" ? null : new SerialEnd(serial, module);
+            if (port != null) port.Plug();
+            TcpEnd tcp = ap == null ? null : new TcpEnd(tcpPort, module);
+            if (tcp != null) tcp.Start(ap);
+            Console.WriteLine("ready");
+            string cmd;
+            while ((cmd = Console.ReadLine()) != null && cmd.Trim() != "quit")
+            {
+                switch (cmd.Trim())
+                {
+                    case "unplug": if (port != null) port.Unplug(); break;
+                    case "plug": if (port != null) port.Plug(); break;
+                    case "silent": if (tcp != null) tcp.Stop(); break;
+                    case "answer": if (tcp != null) tcp.Start(ap); break;
+                }
+                Console.WriteLine("ok " + cmd.Trim());
+            }
+            if (port != null) port.Unplug();
+            return 0;
+        }
+    }
+}
