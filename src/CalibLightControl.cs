@@ -470,9 +470,9 @@ namespace CalibLightControl
                     btnUse.Enabled = true;
                     return;
                 }
-                // Only when the link's host is this fixed address is the module also asked
-                // directly. A settled state found this way ends the wait just as on USB.
-                if (tcp.Host == "192.168.4.15")
+                // Only when the link's host is the default (access-point) address is the module
+                // also asked directly. A settled state found this way ends the wait just as on USB.
+                if (tcp.Host == CalibLightTcp.DefaultHost)
                 {
                     string reply = await System.Threading.Tasks.Task.Run(() => { try { return tcp.Exchange(":WGST;#", 1500); } catch { return null; } });
                     WifiStatus st = ParseStatus(reply);

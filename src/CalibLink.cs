@@ -404,7 +404,8 @@ namespace CalibLightControl
     // One short-lived connection per exchange.
     public sealed class CalibLightTcp : ICalibLink, IDisposable
     {
-        public const string DefaultHost = "192.168.4.15";
+        /// <summary>The module's access-point address; settings.ini's DefaultHost replaces it.</summary>
+        public static string DefaultHost = "192.168.4.15";
         public const int DefaultPort = 80;
         public const int DiscoveryPort = 4210;
 

@@ -649,9 +649,9 @@ public class MainForm : Form
             // Seul Alpaca a répondu
             return Lang.T("DiagAlpaca", string.Join(", ", calib.ConvertAll(a => a.ToString()).ToArray()));
         string other = CalibLightTcp.OtherSubnet(host);
-        // This is the default host from the designer; it gets the access-point hint, with the
-        // other-subnet address added when there is one.
-        if (host == "192.168.4.15")
+        // This is the default host (the module's access point); it gets the access-point hint, with
+        // the other-subnet address added when there is one.
+        if (host == CalibLightTcp.DefaultHost)
             // Adresse par défaut : point d'accès du module
             return Lang.T("DiagAp", other != null ? Lang.T("DiagApNow", other) : "");
         if (other != null)
@@ -1022,6 +1022,7 @@ public class MainForm : Form
                 }
                 else if (k == "Link") { if (v == "WiFi") rbWifi.Checked = true; else rbUsb.Checked = true; }
                 else if (k == "Host" && v.Length > 0) txtHost.Text = v;
+                else if (k == "DefaultHost" && v.Length > 0) CalibLightTcp.DefaultHost = v;
                 else if (k == "TcpPort") { int p; if (int.TryParse(v, out p) && p > 0 && p < 65536) numTcpPort.Value = p; }
                 else if (k == "FirmwareFolder" && v.Length > 0) firmwareFolder = v;
                 else if (k == "Console") consoleVisible = (v != "0");
@@ -1043,6 +1044,7 @@ public class MainForm : Form
                 "Baud=" + cboBaud.SelectedItem?.ToString(),
                 "Link=" + (rbWifi.Checked ? "WiFi" : "USB"),
                 "Host=" + txtHost.Text.Trim(),
+                "DefaultHost=" + CalibLightTcp.DefaultHost,
                 "TcpPort=" + (int)numTcpPort.Value,
                 "FirmwareFolder=" + firmwareFolder,
                 "Console=" + (consoleVisible ? "1" : "0"),

@@ -1,7 +1,7 @@
 // Module stand-in, not part of the program: plays the CalibLight module (an Arduino Nano 33 IoT
 // firmware) for CalibLight Control, which cannot reach a real one here. It keeps the module's state
 // and computes every answer from the frames it receives, over a pseudo-terminal linked as a serial
-// port (lines ending in \n) and over TCP (one frame per connection, the answer, then close).
+// port (lines ending in \n) and over WiFi (TCP, one frame per connection; UDP discovery).
 // Control lines on standard input: unplug, plug (the USB port), silent, answer (WiFi), quit.
 using System;
 using System.Collections.Generic;
@@ -23,6 +23,25 @@ namespace CalibLightStub
         public double Temperature = 21.5;
         public int MoveMs = 300;
         private readonly object gate = new object();
+
+        // WiFi: its access point, the networks it can see, the router it saved, and where it is now
+        public IPAddress Ap, Router;
+        public string Mac = "A8:61:0A:4C:00:01", Hostname = "caliblight";
+        public readonly List<string[]> Networks = new List<string[]>();  // ssid, password, rssi, channel, enc
+        public string SavedSsid = "", SavedPassword = "";
+        public int State, Reason;
+        public IPAddress Current { get { return State == 2 ? Router : Ap; } }
+
+        /// <summary>At start-up: joins the saved router when it is seen and takes the password, else stays an access point.</summary>
+        public void Boot()
+        {
+            State = 0; Reason = 0;
+            if (SavedSsid.Length == 0 || Router == null) return;
+            string[] net = Networks.Find(n => n[0] == SavedSsid);
+            if (net == null) { State = 3; Reason = 1; }
+            else if (net[1] != SavedPassword) { State = 3; Reason = 2; }
+            else State = 2;
+        }
 
         /// <summary>The lines sent back for one frame: log lines first, the answer frame last.</summary>
         public List<string> Handle(string frame)
@@ -168,33 +187,81 @@ namespace CalibLightStub
         }
     }
 
-    /// <summary>The WiFi side: one frame per TCP connection, answered with the answer frame only.</summary>
-    internal sealed class TcpEnd
+    /// <summary>
+    /// The WiFi side, on the module's current address: the command frames on TCP (one frame per
+    /// connection, answered with the answer frame only) and discovery on UDP 4210; or, for the older
+    /// firmware on its router, only ASCOM Alpaca (discovery on UDP 32227 and its HTTP port).
+    /// </summary>
+    internal sealed class WifiEnd
     {
         private readonly Module module;
         private readonly int port;
-        private TcpListener listener;
+        public int AlpacaPort;
+        private readonly List<IDisposable> open = new List<IDisposable>();
 
-        public TcpEnd(int port, Module module) { this.port = port; this.module = module; }
+        public WifiEnd(int port, Module module) { this.port = port; this.module = module; }
 
-        /// <summary>Listens on the module's current address.</summary>
-        public void Start(IPAddress address)
+        public void Start()
         {
             Stop();
-            var l = new TcpListener(address, port);
+            IPAddress at = module.Current;
+            if (at == null) return;
+            var l = new TcpListener(at, AlpacaPort > 0 ? AlpacaPort : port);
             l.Server.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
             l.Start();
-            listener = l;
+            open.Add(new Closer(l.Stop));
             new Thread(() => AcceptLoop(l)) { IsBackground = true }.Start();
-            Console.WriteLine("tcp: " + address + ":" + port);
+            // a socket on the address answers; one on the subnet's broadcast address hears the searches
+            byte[] b = at.GetAddressBytes();
+            b[3] = 255;
+            UdpClient reply = Udp(at);
+            Listen(reply, reply);
+            Listen(Udp(new IPAddress(b)), reply);
+            Console.WriteLine("wifi: " + at + (AlpacaPort > 0 ? " alpaca " + AlpacaPort : ""));
         }
 
-        /// <summary>Stops answering: connections are refused until Start.</summary>
+        /// <summary>Stops answering: connections are refused and searches unanswered until Start.</summary>
         public void Stop()
         {
-            var l = listener;
-            listener = null;
-            if (l != null) l.Stop();
+            foreach (var d in open) d.Dispose();
+            open.Clear();
+        }
+
+        private sealed class Closer : IDisposable
+        {
+            private readonly Action close;
+            public Closer(Action close) { this.close = close; }
+            public void Dispose() { close(); }
+        }
+
+        private UdpClient Udp(IPAddress address)
+        {
+            var u = new UdpClient();
+            u.Client.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
+            u.Client.Bind(new IPEndPoint(address, AlpacaPort > 0 ? 32227 : 4210));
+            open.Add(u);
+            return u;
+        }
+
+        private void Listen(UdpClient from, UdpClient reply)
+        {
+            new Thread(() =>
+            {
+                while (true)
+                {
+                    var sender = new IPEndPoint(IPAddress.Any, 0);
+                    string ask;
+                    try { ask = Encoding.ASCII.GetString(from.Receive(ref sender)).Trim(); } catch { return; }
+                    string answer = null;
+                    if (AlpacaPort > 0 && ask == "alpacadiscovery1") answer = "{\"AlpacaPort\":" + AlpacaPort + "}";
+                    if (AlpacaPort == 0 && ask == "CALIBLIGHT?")
+                        answer = ":CDIS;" + (module.State == 2 ? module.Current.ToString() : "0.0.0.0") + ";" + module.Ap + ";" +
+                            module.Version + ";" + module.Mac + ";" + module.Hostname + "#";
+                    if (answer == null) continue;
+                    byte[] data = Encoding.ASCII.GetBytes(answer);
+                    try { reply.Send(data, data.Length, sender); } catch { return; }
+                }
+            }) { IsBackground = true }.Start();
         }
 
         private void AcceptLoop(TcpListener l)
@@ -218,13 +285,31 @@ namespace CalibLightStub
                     var got = new MemoryStream();
                     int b;
                     while ((b = s.ReadByte()) >= 0 && b != '\n') got.WriteByte((byte)b);
-                    List<string> lines = module.Handle(Encoding.UTF8.GetString(got.ToArray()));
-                    if (lines.Count == 0) return;
-                    byte[] data = Encoding.UTF8.GetBytes(lines[lines.Count - 1] + "\r\n");
+                    string request = Encoding.UTF8.GetString(got.ToArray());
+                    string answer;
+                    if (AlpacaPort > 0) answer = Alpaca(request);
+                    else
+                    {
+                        List<string> lines = module.Handle(request);
+                        if (lines.Count == 0) return;
+                        answer = lines[lines.Count - 1] + "\r\n";
+                    }
+                    byte[] data = Encoding.UTF8.GetBytes(answer);
                     s.Write(data, 0, data.Length);
                 }
                 catch (IOException) { }
             }
+        }
+
+        /// <summary>The Alpaca management API's description; anything else is not found.</summary>
+        private string Alpaca(string requestLine)
+        {
+            if (!requestLine.StartsWith("GET /management/v1/description "))
+                return "HTTP/1.1 404 Not Found\r\nContent-Length: 0\r\nConnection: close\r\n\r\n";
+            string json = "{\"Value\":{\"ServerName\":\"CalibLight Alpaca\",\"Manufacturer\":\"CalibLight\",\"ManufacturerVersion\":\"" +
+                module.Version + "\",\"Location\":\"\"},\"ClientTransactionID\":0,\"ServerTransactionID\":1,\"ErrorNumber\":0,\"ErrorMessage\":\"\"}";
+            return "HTTP/1.1 200 OK\r\nContent-Type: application/json\r\nContent-Length: " + Encoding.UTF8.GetByteCount(json) +
+                "\r\nConnection: close\r\n\r\n" + json;
         }
     }
 
@@ -255,24 +340,31 @@ namespace CalibLightStub
     internal static class Program
     {
         /// <summary>
-        /// Options: --serial PATH (default /dev/ttyACM0, "none" for no port), --ap IP (its access-point
-        /// address, where it answers over WiFi), --port N (TCP, default 80), --version V,
-        /// --description TEXT, --mode N, --move-ms N.
+        /// Options: --serial PATH (default /dev/ttyACM0, "none" for no port), --version V,
+        /// --description TEXT, --mode N, --move-ms N; WiFi: --ap IP (its access-point address),
+        /// --router IP (the address a router gives it), --port N (TCP, default 80), --mac MAC,
+        /// --networks "ssid/password/rssi/channel/enc;..." (the networks it sees; enc 0 open),
+        /// --saved ssid/password (the router saved in it), --alpaca PORT (the older firmware that
+        /// answers only ASCOM Alpaca over WiFi, on that HTTP port).
         /// </summary>
         private static int Main(string[] args)
         {
             var module = new Module();
             string serial = "/dev/ttyACM0";
-            IPAddress ap = null;
-            int tcpPort = 80;
+            int tcpPort = 80, alpaca = 0;
             for (int i = 0; i + 1 < args.Length; i += 2)
             {
                 string v = args[i + 1];
                 switch (args[i])
                 {
                     case "--serial": serial = v; break;
-                    case "--ap": ap = IPAddress.Parse(v); break;
+                    case "--ap": module.Ap = IPAddress.Parse(v); break;
+                    case "--router": module.Router = IPAddress.Parse(v); break;
                     case "--port": tcpPort = int.Parse(v); break;
+                    case "--mac": module.Mac = v; break;
+                    case "--networks": foreach (string n in v.Split(';')) module.Networks.Add(n.Split('/')); break;
+                    case "--saved": module.SavedSsid = v.Split('/')[0]; module.SavedPassword = v.Substring(module.SavedSsid.Length).TrimStart('/'); break;
+                    case "--alpaca": alpaca = int.Parse(v); break;
                     case "--version": module.Version = v; break;
                     case "--description": module.Description = v; break;
                     case "--mode": module.Mode = int.Parse(v); break;
@@ -282,8 +374,9 @@ namespace CalibLightStub
             }
             SerialEnd port = serial == "none" ? null : new SerialEnd(serial, module);
             if (port != null) port.Plug();
-            TcpEnd tcp = ap == null ? null : new TcpEnd(tcpPort, module);
-            if (tcp != null) tcp.Start(ap);
+            module.Boot();
+            var wifi = new WifiEnd(tcpPort, module) { AlpacaPort = alpaca };
+            wifi.Start();
             Console.WriteLine("ready");
             string cmd;
             while ((cmd = Console.ReadLine()) != null && cmd.Trim() != "quit")
@@ -292,8 +385,8 @@ namespace CalibLightStub
                 {
                     case "unplug": if (port != null) port.Unplug(); break;
                     case "plug": if (port != null) port.Plug(); break;
-                    case "silent": if (tcp != null) tcp.Stop(); break;
-                    case "answer": if (tcp != null) tcp.Start(ap); break;
+                    case "silent": wifi.Stop(); break;
+                    case "answer": wifi.Start(); break;
                 }
                 Console.WriteLine("ok " + cmd.Trim());
             }

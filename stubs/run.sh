@@ -5,8 +5,8 @@
 # - two network namespaces joined by a veth pair: clc-pc for the program (10.77.0.1 on the module's
 #   access-point network, 10.77.1.10 on the router's) and clc-module for the module stand-ins
 #   (access-point addresses 10.77.0.15 and .16, router addresses 10.77.1.50 and .51).
-# It starts the module stand-in (USB port /dev/ttyACM0, WiFi access point 10.77.0.15 port 80), then
-# runs the command in clc-pc with the serial shim preloaded.
+# It starts the module stand-in (USB port /dev/ttyACM0, WiFi access point 10.77.0.15 port 80), points
+# settings.ini's DefaultHost at it, then runs the command in clc-pc with the serial shim preloaded.
 #   stubs/run.sh [--no-module | stand-in options --] command [args]
 # While it runs, the stand-in takes control lines (unplug, plug, silent, answer) from
 # stubs/bin/module.ctl, e.g.  echo unplug > stubs/bin/module.ctl
@@ -60,6 +60,10 @@ if [ $module = yes ]; then
     ip netns exec clc-module mono "$bin/CalibLightModule.exe" --ap 10.77.0.15 "${opts[@]}" <> "$bin/module.ctl" > "$bin/module.log" 2>&1 &
     pid=$!
     for i in $(seq 50); do grep -q ready "$bin/module.log" 2>/dev/null && break; sleep 0.2; done
+    # the program's default module address (settings.ini DefaultHost) is the stand-in's access point
+    conf=${XDG_CONFIG_HOME:-$HOME/.config}/CalibLightControl
+    mkdir -p "$conf"; touch "$conf/settings.ini"
+    sed -i '/^DefaultHost=/d' "$conf/settings.ini"; echo DefaultHost=10.77.0.15 >> "$conf/settings.ini"
 fi
 status=0
 ip netns exec clc-pc env LD_PRELOAD="$bin/ptyshim.so" "$@" || status=$?

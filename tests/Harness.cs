@@ -26,6 +26,7 @@ namespace CalibLightControl.Tests
         static Ui()
         {
             Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Config);
+            CalibLightTcp.DefaultHost = DefaultHost;
             // The thread must not touch this class's statics while this constructor runs.
             var ready = new ManualResetEventSlim();
             SynchronizationContext created = null;
@@ -44,10 +45,20 @@ namespace CalibLightControl.Tests
 
         public static string SettingsFile { get { return Path.Combine(Config, "CalibLightControl", "settings.ini"); } }
 
+        /// <summary>The module stand-in's access-point address, never the fixed one the code names.</summary>
+        public const string DefaultHost = "10.77.0.15";
+
         public static void WriteSettings(params string[] lines)
         {
             Directory.CreateDirectory(Path.GetDirectoryName(SettingsFile));
-            File.WriteAllLines(SettingsFile, lines);
+            File.WriteAllLines(SettingsFile, new[] { "DefaultHost=" + DefaultHost }.Concat(lines));
+        }
+
+        /// <summary>The shortcut menu on screen, if any.</summary>
+        public static ContextMenuStrip OpenMenu()
+        {
+            var strips = (System.Collections.IEnumerable)typeof(ToolStripManager).GetField("toolstrips", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+            return strips.Cast<WeakReference>().Select(w => w.Target).OfType<ContextMenuStrip>().FirstOrDefault(m => m.Visible);
         }
 
         /// <summary>Runs body on the UI thread; fails after the given time.</summary>

@@ -112,6 +112,62 @@ namespace CalibLightControl.Tests
                 });
         }
 
+        private static async Task<string> FailedConnect(MainForm f, string host)
+        {
+            Get<RadioButton>(f, "rbWifi").Checked = true;
+            Get<TextBox>(f, "txtHost").Text = host;
+            Ui.Click(f, "btnConnect");
+            return await Ui.Answer(DialogResult.OK, 30000);
+        }
+
+        [Fact]
+        public void J5_FailedWifiConnectGivesTheDiagnosis()
+        {
+            Ui.WriteSettings();
+            Ui.WithMainForm(async f =>
+            {
+                Assert.Equal(Lang.T("UnreachableMsg", Ui.DefaultHost, Lang.T("DiagAp", "")), await FailedConnect(f, Ui.DefaultHost));
+                Assert.EndsWith(Lang.T("DiagOtherNet", "10.77.0.1, 10.77.1.10", "10.99.0.5"), await FailedConnect(f, "10.99.0.5"));
+                Assert.EndsWith(Lang.T("DiagCheck"), await FailedConnect(f, "10.77.1.99"));
+                using (new StandIn("--serial", "none", "--ap", "10.77.0.15", "--router", "10.77.1.50",
+                    "--networks", "home/secret/-50/6/3", "--saved", "home/secret", "--alpaca", "11111"))
+                    Assert.EndsWith(Lang.T("DiagAlpaca", "10.77.1.50:11111 (CalibLight Alpaca)"), await FailedConnect(f, "10.77.1.50"));
+                using (new StandIn("--serial", "none", "--ap", "10.77.0.15"))
+                    Assert.EndsWith(Lang.T("DiagFound", "10.77.0.15"), await FailedConnect(f, "10.77.1.99"));
+                Assert.Equal("10.77.0.15", Get<TextBox>(f, "txtHost").Text);
+            }, 180);
+        }
+
+        [Fact]
+        public void J6_SearchFillsTheAddress_OffersAMenuForSeveral_SaysWhenNone()
+        {
+            Ui.WriteSettings(Wifi);
+            Ui.WithMainForm(async f =>
+            {
+                var status = Get<Label>(f, "lblStatus");
+                Ui.Click(f, "btnSearch");
+                await Ui.Until(() => status.Text == Lang.T("NoneFound"));
+                using (new StandIn("--serial", "none", "--ap", "10.77.0.15"))
+                {
+                    Ui.Click(f, "btnSearch");
+                    await Ui.Until(() => status.Text.StartsWith(Lang.T("FoundOne", "")));
+                    Assert.Equal("10.77.0.15", Get<TextBox>(f, "txtHost").Text);
+                    using (new StandIn("--serial", "none", "--ap", "10.77.0.16", "--router", "10.77.1.51", "--mac", "B0:00:00:00:00:02",
+                        "--networks", "home/secret/-50/6/3", "--saved", "home/secret"))
+                    {
+                        Ui.Click(f, "btnSearch");
+                        ContextMenuStrip menu = null;
+                        await Ui.Until(() => (menu = Ui.OpenMenu()) != null);
+                        Assert.Equal(Lang.T("FoundMany", 2), status.Text);
+                        Assert.Equal(2, menu.Items.Count);
+                        menu.Items.Cast<ToolStripItem>().Single(i => i.Text.Contains("B0:00:00:00:00:02")).PerformClick();
+                        Assert.Equal("10.77.1.51", Get<TextBox>(f, "txtHost").Text);
+                        Assert.StartsWith(Lang.T("Chosen", "10.77.1.51"), status.Text);
+                    }
+                }
+            });
+        }
+
         [Fact]
         public void J7_DisconnectAndLostLinks()
         {
