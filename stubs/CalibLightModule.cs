@@ -28,9 +28,11 @@ namespace CalibLightStub
         public IPAddress Ap, Router;
         public string Mac = "A8:61:0A:4C:00:01", Hostname = "caliblight";
         public readonly List<string[]> Networks = new List<string[]>();  // ssid, password, rssi, channel, enc
-        public string SavedSsid = "", SavedPassword = "";
+        public string SavedSsid = "", SavedPassword = "", StaticIp = "", StaticMask = "", StaticGw = "";
         public int State, Reason;
-        public IPAddress Current { get { return State == 2 ? Router : Ap; } }
+        /// <summary>Restarts the module (its port and WiFi go away, then come back); set by Program.</summary>
+        public Action Restart;
+        public IPAddress Current { get { return State != 2 ? Ap : StaticIp.Length > 0 ? IPAddress.Parse(StaticIp) : Router; } }
 
         /// <summary>At start-up: joins the saved router when it is seen and takes the password, else stays an access point.</summary>
         public void Boot()
@@ -39,8 +41,71 @@ namespace CalibLightStub
             if (SavedSsid.Length == 0 || Router == null) return;
             string[] net = Networks.Find(n => n[0] == SavedSsid);
             if (net == null) { State = 3; Reason = 1; }
-            else if (net[1] != SavedPassword) { State = 3; Reason = 2; }
+            else if (net[4] != "0" && net[1] != SavedPassword) { State = 3; Reason = 2; }
             else State = 2;
+        }
+
+        /// <summary>The restart comes after the answer has gone out.</summary>
+        private void RestartSoon()
+        {
+            ThreadPool.QueueUserWorkItem(_ => { Thread.Sleep(300); if (Restart != null) Restart(); });
+        }
+
+        /// <summary>The WiFi codes came with firmware 1.5.0.</summary>
+        private bool HasLocalWifi
+        {
+            get { System.Version v; return System.Version.TryParse(Version, out v) && v >= new System.Version(1, 5, 0); }
+        }
+
+        private static string Hex(string s)
+        {
+            var sb = new StringBuilder();
+            foreach (byte b in Encoding.UTF8.GetBytes(s)) sb.Append(b.ToString("X2"));
+            return sb.ToString();
+        }
+
+        private static string Unhex(string hex)
+        {
+            var bytes = new byte[hex.Length / 2];
+            for (int i = 0; i < bytes.Length; i++) bytes[i] = byte.Parse(hex.Substring(2 * i, 2), NumberStyles.HexNumber);
+            return Encoding.UTF8.GetString(bytes);
+        }
+
+        private string Wifi(string code, string[] p)
+        {
+            IPAddress a;
+            switch (code)
+            {
+                case "WGST":
+                    string[] net = Networks.Find(n => n[0] == SavedSsid);
+                    return ":WGST;" + State + ";" + (State == 0 ? "" : SavedSsid) + ";" + (State == 2 ? Current.ToString() : "0.0.0.0") + ";" +
+                        (State == 2 && net != null ? net[2] : "0") + ";" + Ap + ";" + Reason + ";" + (Reason == 1 ? 201 : Reason == 2 ? 15 : 0) + ";" +
+                        (StaticIp.Length > 0 ? "1" : "0") + ";" + StaticIp + ";" + StaticGw + ";" + StaticMask + ";#";
+                case "WSCN":
+                    var list = new StringBuilder(":WSCN;" + Networks.Count + ";");
+                    foreach (string[] n in Networks) list.Append(Hex(n[0]) + "," + n[2] + "," + n[3] + "," + n[4] + ";");
+                    return list + "#";
+                case "WSIP":
+                    if (p.Length == 2 && p[1] == "0") { StaticIp = StaticMask = StaticGw = ""; return ":WSIP;OK;#"; }
+                    if (p.Length < 4 || !IPAddress.TryParse(p[1], out a) || !IPAddress.TryParse(p[2], out a) || !IPAddress.TryParse(p[3], out a))
+                        return ":WSIP;ERR;#";
+                    StaticIp = p[1]; StaticMask = p[2]; StaticGw = p[3];
+                    return ":WSIP;OK;#";
+                case "WSET":
+                    try
+                    {
+                        SavedSsid = Unhex(p[1]);
+                        SavedPassword = p.Length > 2 && p[2] != "0" ? Unhex(p[2]) : "";
+                    }
+                    catch (Exception) { return ":WSET;ERR;#"; }
+                    RestartSoon();
+                    return ":WSET;OK;#";
+                case "WCLR":
+                    SavedSsid = SavedPassword = StaticIp = StaticMask = StaticGw = "";
+                    RestartSoon();
+                    return ":WCLR;OK;#";
+            }
+            return null;
         }
 
         /// <summary>The lines sent back for one frame: log lines first, the answer frame last.</summary>
@@ -88,8 +153,19 @@ namespace CalibLightStub
                 Position = pos;
                 return ":CFIL;" + pos + ";#";
             }
+            if (code.StartsWith("W") && HasLocalWifi)
+            {
+                string answer = Wifi(code, p);
+                if (answer != null) return answer;
+            }
             switch (code)
             {
+                case "CGWI": return ":CRWI;" + SavedSsid + ";" + SavedPassword + ";" + (SavedSsid.Length > 0 ? "1" : "0") + ";#";
+                case "CSWI":
+                    SavedSsid = p.Length > 1 ? p[1] : "";
+                    SavedPassword = p.Length > 2 ? p[2] : "";
+                    RestartSoon();
+                    return ":IMES;WiFi " + SavedSsid + " enregistre, redemarrage;#";
                 case "CFIL": return ":CFIL;" + Position + ";#";
                 case "IVE3": return ":WVE3;" + Version + ";" + Protocol + ";#";
                 case "IDE3": return ":WDE3;" + Description + ";#";
@@ -362,7 +438,10 @@ namespace CalibLightStub
                     case "--router": module.Router = IPAddress.Parse(v); break;
                     case "--port": tcpPort = int.Parse(v); break;
                     case "--mac": module.Mac = v; break;
-                    case "--networks": foreach (string n in v.Split(';')) module.Networks.Add(n.Split('/')); break;
+                    case "--networks":
+                        module.Networks.Clear();
+                        foreach (string n in v.Split(';')) if (n.Length > 0) module.Networks.Add(n.Split('/'));
+                        break;
                     case "--saved": module.SavedSsid = v.Split('/')[0]; module.SavedPassword = v.Substring(module.SavedSsid.Length).TrimStart('/'); break;
                     case "--alpaca": alpaca = int.Parse(v); break;
                     case "--version": module.Version = v; break;
@@ -377,6 +456,20 @@ namespace CalibLightStub
             module.Boot();
             var wifi = new WifiEnd(tcpPort, module) { AlpacaPort = alpaca };
             wifi.Start();
+            // a restart: the USB port is gone for a while; the WiFi is off until the router is joined or not
+            module.Restart = () =>
+            {
+                Console.WriteLine("restarting");
+                wifi.Stop();
+                if (port != null) port.Unplug();
+                module.State = module.SavedSsid.Length > 0 ? 1 : 0;
+                Thread.Sleep(2500);
+                if (port != null) port.Plug();
+                if (module.State == 1) Thread.Sleep(2500);
+                module.Boot();
+                wifi.Start();
+                Console.WriteLine("restarted");
+            };
             Console.WriteLine("ready");
             string cmd;
             while ((cmd = Console.ReadLine()) != null && cmd.Trim() != "quit")

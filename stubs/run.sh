@@ -5,7 +5,8 @@
 # - two network namespaces joined by a veth pair: clc-pc for the program (10.77.0.1 on the module's
 #   access-point network, 10.77.1.10 on the router's) and clc-module for the module stand-ins
 #   (access-point addresses 10.77.0.15 and .16, router addresses 10.77.1.50 and .51).
-# It starts the module stand-in (USB port /dev/ttyACM0, WiFi access point 10.77.0.15 port 80), points
+# It starts the module stand-in (USB port /dev/ttyACM0, WiFi access point 10.77.0.15 port 80; it sees
+# the routers "home", password nicehome, and "office", password work1234, and gets 10.77.1.50), points
 # settings.ini's DefaultHost at it, then runs the command in clc-pc with the serial shim preloaded.
 #   stubs/run.sh [--no-module | stand-in options --] command [args]
 # While it runs, the stand-in takes control lines (unplug, plug, silent, answer) from
@@ -57,7 +58,8 @@ ip -n clc-module link set clc-mod0 up
 
 if [ $module = yes ]; then
     rm -f "$bin/module.ctl"; mkfifo "$bin/module.ctl"
-    ip netns exec clc-module mono "$bin/CalibLightModule.exe" --ap 10.77.0.15 "${opts[@]}" <> "$bin/module.ctl" > "$bin/module.log" 2>&1 &
+    ip netns exec clc-module mono "$bin/CalibLightModule.exe" --ap 10.77.0.15 --router 10.77.1.50 \
+        --networks "home/nicehome/-52/6/4;office/work1234/-71/11/4" "${opts[@]}" <> "$bin/module.ctl" > "$bin/module.log" 2>&1 &
     pid=$!
     for i in $(seq 50); do grep -q ready "$bin/module.log" 2>/dev/null && break; sleep 0.2; done
     # the program's default module address (settings.ini DefaultHost) is the stand-in's access point

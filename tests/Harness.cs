@@ -52,6 +52,7 @@ namespace CalibLightControl.Tests
         {
             Directory.CreateDirectory(Path.GetDirectoryName(SettingsFile));
             File.WriteAllLines(SettingsFile, new[] { "DefaultHost=" + DefaultHost }.Concat(lines));
+            File.Delete(Path.Combine(Path.GetDirectoryName(SettingsFile), "wifi.dat"));
         }
 
         /// <summary>The shortcut menu on screen, if any.</summary>
@@ -90,7 +91,7 @@ namespace CalibLightControl.Tests
 
         public static T Field<T>(object o, string name)
         {
-            return (T)o.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(o);
+            return (T)o.GetType().GetField(name, BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance).GetValue(o);
         }
 
         /// <summary>
@@ -102,6 +103,11 @@ namespace CalibLightControl.Tests
             Control c = root.Controls.Find(name, true).Single();
             for (Control p = c.Parent; p != null; p = p.Parent)
                 if (p is TabPage) ((TabControl)p.Parent).SelectedTab = (TabPage)p;
+            c.BeginInvoke(new Action(() => ((IButtonControl)c).PerformClick()));
+        }
+
+        public static void Click(Control c)
+        {
             c.BeginInvoke(new Action(() => ((IButtonControl)c).PerformClick()));
         }
 
@@ -138,7 +144,12 @@ namespace CalibLightControl.Tests
             {
                 MainForm f = NewMainForm();
                 try { await body(f); }
-                finally { f.Close(); }
+                finally
+                {
+                    // a dialog or box left open by a failed test would hold the next ones
+                    foreach (Form other in Application.OpenForms.Cast<Form>().Where(o => o != f).ToList()) other.Close();
+                    f.Close();
+                }
             }, timeoutSeconds);
         }
 
