@@ -93,7 +93,7 @@ namespace CalibLightControl {
         }
 
         public static readonly Regex FirmwareRegex = new Regex(
-            @"^Calibrex_4_33_iot(?:_\w+?)?_v(\d+(?:\.\d+)*)\.bin$", RegexOptions.IgnoreCase);
+            @"^Tormerel_4_33_iot(?:_\w+?)?_v(\d+(?:\.\d+)*)\.bin$", RegexOptions.IgnoreCase);
 
         void FillPorts(string preferred){
             string current = preferred ?? (cboPort.SelectedItem is PortInfo ? ((PortInfo)cboPort.SelectedItem).Name : null);

@@ -1,7 +1,9 @@
 // Module stand-in, not part of the program: plays the CalibLight module (an Arduino Nano 33 IoT
 // firmware) for CalibLight Control, which cannot reach a real one here. It keeps the module's state
 // and computes every answer from the frames it receives, over a pseudo-terminal linked as a serial
-// port (lines ending in \n) and over WiFi (TCP, one frame per connection; UDP discovery).
+// port (lines ending in \n) and over WiFi (TCP, one frame per connection; UDP discovery). A 1200-baud
+// touch of its port drops it into the board's bootloader, on the next port number, which takes a
+// new image from the bossac stand-in (stubs/Bossac.cs).
 // Control lines on standard input: unplug, plug (the USB port), silent, answer (WiFi), quit.
 using System;
 using System.Collections.Generic;
@@ -43,6 +45,15 @@ namespace CalibLightStub
             if (net == null) { State = 3; Reason = 1; }
             else if (net[4] != "0" && net[1] != SavedPassword) { State = 3; Reason = 2; }
             else State = 2;
+        }
+
+        /// <summary>A new firmware: the version written in its image (FW_VERSION=x.y.z), and settings erased.</summary>
+        public void Install(byte[] image)
+        {
+            var m = System.Text.RegularExpressions.Regex.Match(Encoding.ASCII.GetString(image), @"FW_VERSION=(\d+(?:\.\d+)*)");
+            if (m.Success) Version = m.Groups[1].Value;
+            Mode = 2; OpenAngle = 30; CloseAngle = 150; Position = 0;
+            SavedSsid = SavedPassword = StaticIp = StaticMask = StaticGw = "";
         }
 
         /// <summary>The restart comes after the answer has gone out.</summary>
@@ -191,20 +202,25 @@ namespace CalibLightStub
         }
     }
 
-    /// <summary>The USB port: a pseudo-terminal whose slave is linked under the port's name.</summary>
+    /// <summary>A USB port: a pseudo-terminal whose slave is linked under the port's name.</summary>
     internal sealed class SerialEnd
     {
         private readonly string link;
-        private readonly Module module;
+        private readonly Func<string, List<string>> handle;
         private int master = -1, slave = -1;
-        private volatile bool open;
+        private volatile bool open, touched;
         private Thread reader;
+        /// <summary>The firmware's port: frames at another speed than 115200 are garbage to it.</summary>
+        public bool Firmware;
+        /// <summary>Called once the program has set the port to 1200 baud (the bootloader request).</summary>
+        public Action Touch1200;
 
-        public SerialEnd(string link, Module module) { this.link = link; this.module = module; }
+        public SerialEnd(string link, Func<string, List<string>> handle) { this.link = link; this.handle = handle; }
 
         public void Plug()
         {
             if (open) return;
+            touched = false;
             master = Libc.posix_openpt(Libc.O_RDWR | Libc.O_NOCTTY);
             if (master < 0 || Libc.grantpt(master) != 0 || Libc.unlockpt(master) != 0) throw new IOException("no pty");
             string name = Marshal.PtrToStringAnsi(Libc.ptsname(master));
@@ -239,8 +255,16 @@ namespace CalibLightStub
             var line = new List<byte>();
             var buf = new byte[512];
             var pfd = new Libc.PollFd { fd = fd, events = Libc.POLLIN };
+            var tio = new byte[256];
             while (open)
             {
+                Libc.tcgetattr(fd, tio);
+                uint speed = Libc.cfgetospeed(tio);
+                if (speed == Libc.B1200 && Touch1200 != null && !touched)
+                {
+                    touched = true;
+                    ThreadPool.QueueUserWorkItem(_ => Touch1200());
+                }
                 if (Libc.poll(ref pfd, 1, 100) <= 0 || (pfd.revents & Libc.POLLIN) == 0) continue;
                 int n = (int)Libc.read(fd, buf, (IntPtr)buf.Length);
                 if (n <= 0) { Thread.Sleep(50); continue; }
@@ -250,10 +274,9 @@ namespace CalibLightStub
                     string frame = Encoding.UTF8.GetString(line.ToArray()).Trim('\r', ' ');
                     line.Clear();
                     // the firmware runs at 115200 baud: at another speed the port carries garbage
-                    var tio = new byte[256];
                     Libc.tcgetattr(fd, tio);
-                    if (Libc.cfgetospeed(tio) != Libc.B115200) continue;
-                    foreach (string answer in module.Handle(frame))
+                    if (Firmware && Libc.cfgetospeed(tio) != Libc.B115200) continue;
+                    foreach (string answer in handle(frame))
                     {
                         byte[] data = Encoding.UTF8.GetBytes(answer + "\r\n");
                         if (open) Libc.write(fd, data, (IntPtr)data.Length);
@@ -389,11 +412,50 @@ namespace CalibLightStub
         }
     }
 
+    /// <summary>
+    /// The board's bootloader, on a port of its own while the firmware is replaced. Lines from the
+    /// flasher: I (identify), E (erase), W offset hex (write), V offset length (read back, in hex),
+    /// R (reset into the new firmware).
+    /// </summary>
+    internal sealed class Bootloader
+    {
+        public const int PageSize = 256;
+        private readonly byte[] flash = new byte[256 * 1024];
+        private int length;
+        public Action<byte[]> Reset;
+
+        public List<string> Handle(string line)
+        {
+            string[] p = line.Split(' ');
+            int offset = 0, count = 0;
+            bool span = p.Length > 2 && int.TryParse(p[1], out offset) && offset >= 0;
+            switch (p[0])
+            {
+                case "I": return new List<string> { "CalibLight bootloader SAMD21G18A flash " + flash.Length + " page " + PageSize };
+                case "E": Array.Clear(flash, 0, flash.Length); length = 0; return new List<string> { "OK" };
+                case "W":
+                    if (!span || p[2].Length % 2 != 0 || offset + p[2].Length / 2 > flash.Length) break;
+                    for (int i = 0; i < p[2].Length / 2; i++) flash[offset + i] = byte.Parse(p[2].Substring(2 * i, 2), NumberStyles.HexNumber);
+                    length = Math.Max(length, offset + p[2].Length / 2);
+                    return new List<string> { "OK" };
+                case "V":
+                    if (!span || !int.TryParse(p[2], out count) || offset + count > flash.Length) break;
+                    return new List<string> { BitConverter.ToString(flash, offset, count).Replace("-", "") };
+                case "R":
+                    byte[] image = new byte[length];
+                    Array.Copy(flash, image, length);
+                    ThreadPool.QueueUserWorkItem(_ => { Thread.Sleep(200); Reset(image); });
+                    return new List<string> { "OK" };
+            }
+            return new List<string> { "ERR" };
+        }
+    }
+
     internal static class Libc
     {
         public const int O_RDWR = 2, O_NOCTTY = 0x100;
         public const short POLLIN = 1;
-        public const uint B115200 = 4098;
+        public const uint B115200 = 4098, B1200 = 9;
         [StructLayout(LayoutKind.Sequential)]
         public struct PollFd { public int fd; public short events, revents; }
         [DllImport("libc", SetLastError = true)] public static extern int posix_openpt(int flags);
@@ -451,7 +513,7 @@ namespace CalibLightStub
                     default: Console.Error.WriteLine("unknown option " + args[i]); return 2;
                 }
             }
-            SerialEnd port = serial == "none" ? null : new SerialEnd(serial, module);
+            SerialEnd port = serial == "none" ? null : new SerialEnd(serial, module.Handle) { Firmware = true };
             if (port != null) port.Plug();
             module.Boot();
             var wifi = new WifiEnd(tcpPort, module) { AlpacaPort = alpaca };
@@ -470,6 +532,30 @@ namespace CalibLightStub
                 wifi.Start();
                 Console.WriteLine("restarted");
             };
+            // 1200 baud on the port: the board drops into its bootloader, on the next port number,
+            // until the flasher resets it into the new firmware
+            SerialEnd boot = null;
+            if (port != null) port.Touch1200 = () =>
+            {
+                Console.WriteLine("bootloader");
+                wifi.Stop();
+                port.Unplug();
+                Thread.Sleep(500);
+                var loader = new Bootloader();
+                var m = System.Text.RegularExpressions.Regex.Match(serial, @"(\d+)$");
+                boot = new SerialEnd(m.Success ? serial.Substring(0, m.Index) + (int.Parse(m.Value) + 1) : serial + "1", loader.Handle);
+                loader.Reset = image =>
+                {
+                    boot.Unplug();
+                    module.Install(image);
+                    Thread.Sleep(1000);
+                    module.Boot();
+                    port.Plug();
+                    wifi.Start();
+                    Console.WriteLine("firmware " + module.Version);
+                };
+                boot.Plug();
+            };
             Console.WriteLine("ready");
             string cmd;
             while ((cmd = Console.ReadLine()) != null && cmd.Trim() != "quit")
@@ -484,6 +570,7 @@ namespace CalibLightStub
                 Console.WriteLine("ok " + cmd.Trim());
             }
             if (port != null) port.Unplug();
+            if (boot != null) boot.Unplug();
             return 0;
         }
     }

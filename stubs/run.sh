@@ -1,5 +1,6 @@
 #!/bin/bash
-# Stand-in launcher, not part of the program. It builds the stand-ins into stubs/bin and makes a test
+# Stand-in launcher, not part of the program. It builds the stand-ins into stubs/bin (and puts the
+# bossac stand-in beside the program the command starts, as bossac.exe) and makes a test
 # PC in private namespaces, removed when the command ends; nothing leaves the machine:
 # - its own /dev, where the only serial ports are the module stand-in's;
 # - two network namespaces joined by a veth pair: clc-pc for the program (10.77.0.1 on the module's
@@ -19,6 +20,9 @@ if [ -z "$CLC_TEST_PC" ]; then exec env CLC_TEST_PC=1 unshare -m --propagation p
 mkdir -p "$bin"
 [ "$bin/ptyshim.so" -nt "$here/ptyshim.c" ] || gcc -shared -fPIC -O2 -o "$bin/ptyshim.so" "$here/ptyshim.c" -ldl
 [ "$bin/CalibLightModule.exe" -nt "$here/CalibLightModule.cs" ] || mcs -nologo -out:"$bin/CalibLightModule.exe" "$here/CalibLightModule.cs"
+[ "$bin/bossac.exe" -nt "$here/Bossac.cs" ] || mcs -nologo -out:"$bin/bossac.exe" "$here/Bossac.cs"
+# the bossac stand-in goes beside the program it starts, where the firmware dialog looks for it
+for a in "$@"; do case $a in *.exe) cp "$bin/bossac.exe" "$(dirname "$a")/bossac.exe";; esac; done
 
 module=yes
 opts=()
@@ -68,5 +72,5 @@ if [ $module = yes ]; then
     sed -i '/^DefaultHost=/d' "$conf/settings.ini"; echo DefaultHost=10.77.0.15 >> "$conf/settings.ini"
 fi
 status=0
-ip netns exec clc-pc env LD_PRELOAD="$bin/ptyshim.so" "$@" || status=$?
+ip netns exec clc-pc env LD_PRELOAD="$bin/ptyshim.so" MONO_IOMAP=all "$@" || status=$?
 exit $status

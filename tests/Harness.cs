@@ -26,20 +26,26 @@ namespace CalibLightControl.Tests
         static Ui()
         {
             Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Config);
+            Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(Config, "data"));
             CalibLightTcp.DefaultHost = DefaultHost;
             // The thread must not touch this class's statics while this constructor runs.
             var ready = new ManualResetEventSlim();
             SynchronizationContext created = null;
+            Exception failed = null;
             var t = new Thread(() =>
             {
-                created = new WindowsFormsSynchronizationContext();
-                SynchronizationContext.SetSynchronizationContext(created);
+                try
+                {
+                    created = new WindowsFormsSynchronizationContext();
+                    SynchronizationContext.SetSynchronizationContext(created);
+                }
+                catch (Exception e) { failed = e; }
                 ready.Set();
-                Application.Run();
+                if (failed == null) Application.Run();
             }) { IsBackground = true };
             t.SetApartmentState(ApartmentState.STA);
             t.Start();
-            ready.Wait();
+            if (!ready.Wait(60000) || failed != null) throw new InvalidOperationException("no UI thread (display?)", failed);
             context = created;
         }
 
@@ -109,6 +115,21 @@ namespace CalibLightControl.Tests
         public static void Click(Control c)
         {
             c.BeginInvoke(new Action(() => ((IButtonControl)c).PerformClick()));
+        }
+
+        /// <summary>Clicks the main window's button that opens a dialog of type T, and waits for it.</summary>
+        public static async Task<Form> Open<T>(MainForm f, string button) where T : Form
+        {
+            Click(f, button);
+            Form d = null;
+            await Until(() => (d = Application.OpenForms.Cast<Form>().FirstOrDefault(x => x is T && x.Visible)) != null);
+            return d;
+        }
+
+        public static async Task Close(Form dialog)
+        {
+            Click(Field<Button>(dialog, "btnClose"));
+            await Until(() => !dialog.Visible);
         }
 
         /// <summary>Calls a private handler or method of the form, as its event would.</summary>

@@ -21,17 +21,9 @@ namespace CalibLightControl.Tests
         /// <summary>Opens "Local WiFi..." and waits for the module's status.</summary>
         private static async Task<Form> OpenWifi(MainForm f)
         {
-            Ui.Click(f, "btnWifiLocal");
-            Form wf = null;
-            await Ui.Until(() => (wf = Application.OpenForms.Cast<Form>().FirstOrDefault(x => x is WifiForm && x.Visible)) != null);
+            Form wf = await Ui.Open<WifiForm>(f, "btnWifiLocal");
             await Ui.Until(() => F<Label>(wf, "lblState").Text != "...");
             return wf;
-        }
-
-        private static async Task Close(Form wf)
-        {
-            Ui.Click(F<Button>(wf, "btnClose"));
-            await Ui.Until(() => !wf.Visible);
         }
 
         [Fact]
@@ -46,7 +38,7 @@ namespace CalibLightControl.Tests
                     Form wf = await OpenWifi(f);
                     Assert.Equal(Lang.T("W_State3", "home", "\r\n" + Lang.T("W_Fail2") + " [15]"), F<Label>(wf, "lblState").Text);
                     Assert.Equal("home", F<ComboBox>(wf, "cmbSsid").Text);
-                    await Close(wf);
+                    await Ui.Close(wf);
 
                     Ui.Click(f, "btnConnect");
                     Ui.Find<RadioButton>(f, "rbWifi").Checked = true;
@@ -55,7 +47,7 @@ namespace CalibLightControl.Tests
                     wf = await OpenWifi(f);
                     await Ui.Until(() => F<string>(wf, "moduleMac") != null);
                     Assert.Equal("A8:61:0A:4C:00:01", F<string>(wf, "moduleMac"));
-                    await Close(wf);
+                    await Ui.Close(wf);
                 });
             }
             using (new StandIn("--version", "1.4.1"))
@@ -67,7 +59,7 @@ namespace CalibLightControl.Tests
                     Form wf = await OpenWifi(f);
                     Assert.Equal(Lang.T("W_OldFw"), F<Label>(wf, "lblState").Text);
                     Assert.False(F<Button>(wf, "btnSave").Enabled || F<Button>(wf, "btnScan").Enabled);
-                    await Close(wf);
+                    await Ui.Close(wf);
                 });
             }
         }
@@ -101,7 +93,7 @@ namespace CalibLightControl.Tests
                             Ui.Click(F<Button>(wf, "btnScan"));
                             await Ui.Until(() => state.Text == Lang.T("W_ScanFail0"));
                         }
-                        await Close(wf);
+                        await Ui.Close(wf);
                     });
         }
 
@@ -136,7 +128,7 @@ namespace CalibLightControl.Tests
                     Assert.Contains(Lang.T("Reconnected", "/dev/ttyACM0"), Ui.Console(f));
                     SavedWifi saved = WifiStore.Find("home");
                     Assert.Equal(new[] { "secret", "10.77.1.51", "10.77.1.1" }, new[] { saved.Password, saved.StaticIp, saved.Gateway });
-                    await Close(wf);
+                    await Ui.Close(wf);
                 }, 180);
             }
         }
@@ -156,7 +148,7 @@ namespace CalibLightControl.Tests
                     Assert.Equal(Lang.T("W_ConfirmForget"), await Ui.Answer(DialogResult.Yes));
                     await Ui.Until(() => F<Label>(wf, "lblState").Text == Lang.T("W_State0"), 60000);
                     Assert.Equal("", F<ComboBox>(wf, "cmbSsid").Text);
-                    await Close(wf);
+                    await Ui.Close(wf);
                 }, 180);
             }
         }
@@ -225,7 +217,7 @@ namespace CalibLightControl.Tests
                     ssid.SelectedIndex = -1;
                     ssid.SelectedItem = "home";
                     Assert.Equal(new[] { "home", "typed", "10.77.1.51", "10.77.1.1", "True" }, fields());
-                    await Close(wf);
+                    await Ui.Close(wf);
                 });
             }
         }
