@@ -43,7 +43,8 @@ mount --move "$dev" /dev
 rmdir "$dev"
 
 cleanup() {
-    [ -n "$pid" ] && { echo quit > "$bin/module.ctl"; wait "$pid" 2>/dev/null || true; }
+    # opened read-write, the fifo never blocks, even when the stand-in is already gone
+    [ -n "$pid" ] && { echo quit 1<> "$bin/module.ctl"; wait "$pid" 2>/dev/null || true; }
     ip netns del clc-pc 2>/dev/null || true
     ip netns del clc-module 2>/dev/null || true
 }
