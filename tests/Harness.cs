@@ -16,17 +16,18 @@ namespace CalibLightControl.Tests
     /// <summary>
     /// One UI thread with a message loop for the whole run; tests post async bodies to it, so a
     /// modal dialog or message box opened by the program keeps pumping the test's continuations.
-    /// ApplicationData points at a temporary folder, never at the real settings.
+    /// ApplicationData points at a test folder in the build output, never at the real settings.
     /// </summary>
     internal static class Ui
     {
         private static SynchronizationContext context;
-        public static readonly string Config = Path.Combine(Path.GetTempPath(), "caliblight-tests-" + Guid.NewGuid().ToString("N"));
+        public static readonly string Config = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "test-config");
 
         static Ui()
         {
             Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Config);
             Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(Config, "data"));
+            if (Directory.Exists(Config)) Directory.Delete(Config, true);
             CalibLightTcp.DefaultHost = DefaultHost;
             // The thread must not touch this class's statics while this constructor runs.
             var ready = new ManualResetEventSlim();
