@@ -142,19 +142,14 @@ namespace CalibLightControl.Tests
             }
         }
 
-        private static object Call(object o, string name, params object[] args)
-        {
-            return typeof(FirmwareForm).GetMethod(name, BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Static).Invoke(o, args);
-        }
-
         [Fact]
         public void VersionOf_ReadsTheVersionOfAFirmwareNameOnly()
         {
-            Assert.Equal(new Version(7, 0), Call(null, "VersionOf", "/x/Tormerel_4_33_iot_v7.bin"));
-            Assert.Equal(new Version(1, 5, 2), Call(null, "VersionOf", "TORMEREL_4_33_IOT_beta_V1.5.2.BIN"));
-            Assert.Null(Call(null, "VersionOf", "Tormerel_4_33_iot_v1.5.2.bin.bak"));
-            Assert.Null(Call(null, "VersionOf", "CalibLight_v1.5.2.bin"));
-            Assert.Null(Call(null, "VersionOf", new object[] { null }));
+            Assert.Equal(new Version(7, 0), Ui.Call(typeof(FirmwareForm), "VersionOf", "/x/Tormerel_4_33_iot_v7.bin"));
+            Assert.Equal(new Version(1, 5, 2), Ui.Call(typeof(FirmwareForm), "VersionOf", "TORMEREL_4_33_IOT_beta_V1.5.2.BIN"));
+            Assert.Null(Ui.Call(typeof(FirmwareForm), "VersionOf", "Tormerel_4_33_iot_v1.5.2.bin.bak"));
+            Assert.Null(Ui.Call(typeof(FirmwareForm), "VersionOf", "CalibLight_v1.5.2.bin"));
+            Assert.Null(Ui.Call(typeof(FirmwareForm), "VersionOf", new object[] { null }));
         }
 
         [Fact]
@@ -166,9 +161,9 @@ namespace CalibLightControl.Tests
                 {
                     using (var d = new FirmwareForm(null, null, null))
                     {
-                        Assert.Equal("/dev/ttyACM0", Call(d, "WaitForPort", "/dev/ttyACM0", "/dev/ttyACM1", 3000));
-                        Assert.Equal("/dev/ttyACM1", Call(d, "WaitForPort", "/dev/ttyACM7", "/dev/ttyACM1", 3000));
-                        Assert.Null(Call(d, "WaitForPort", "/dev/ttyACM7", "/dev/ttyACM8", 2000));
+                        Assert.Equal("/dev/ttyACM0", Ui.Call(d, "WaitForPort", "/dev/ttyACM0", "/dev/ttyACM1", 3000));
+                        Assert.Equal("/dev/ttyACM1", Ui.Call(d, "WaitForPort", "/dev/ttyACM7", "/dev/ttyACM1", 3000));
+                        Assert.Null(Ui.Call(d, "WaitForPort", "/dev/ttyACM7", "/dev/ttyACM8", 2000));
                     }
                     return Task.CompletedTask;
                 });
@@ -189,7 +184,7 @@ namespace CalibLightControl.Tests
                     {
                         using (var d = new FirmwareForm(null, null, null))
                         {
-                            object st = Call(d, "ReadSettings", "/dev/ttyACM0");
+                            object st = Ui.Call(d, "ReadSettings", "/dev/ttyACM0");
                             Assert.Equal(router, Ui.Field<bool>(st, "Wifi"));
                             Assert.Equal(router ? new[] { "home", "pa;ss", "10.77.1.51", "10.77.1.1", "255.255.0.0" } : new string[5],
                                 new[] { "Ssid", "Pwd", "StaticIp", "StaticGw", "StaticMask" }.Select(n => Ui.Field<string>(st, n)));

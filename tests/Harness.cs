@@ -133,11 +133,16 @@ namespace CalibLightControl.Tests
             await Until(() => !dialog.Visible);
         }
 
-        /// <summary>Calls a private handler or method of the form, as its event would.</summary>
-        public static object Call(object o, string method, params object[] args)
+        /// <summary>
+        /// Calls a private method of the program, as its event or caller would: on an instance, or on
+        /// a type for a static one. Overloads are told apart by their number of parameters.
+        /// </summary>
+        public static object Call(object target, string method, params object[] args)
         {
-            return o.GetType().GetMethod(method, BindingFlags.NonPublic | BindingFlags.Instance, null,
-                args.Select(a => a.GetType()).ToArray(), null).Invoke(o, args);
+            Type type = target as Type ?? target.GetType();
+            return type.GetMethods(BindingFlags.NonPublic | BindingFlags.Static | BindingFlags.Instance)
+                .Single(m => m.Name == method && m.GetParameters().Length == args.Length)
+                .Invoke(target is Type ? null : target, args);
         }
 
         /// <summary>The open message box's text, after answering it with the given result.</summary>
@@ -152,19 +157,13 @@ namespace CalibLightControl.Tests
             return text;
         }
 
-        public static MainForm NewMainForm()
-        {
-            var f = new MainForm();
-            f.Show();
-            return f;
-        }
-
         /// <summary>The main window as Program creates it, closed (and its link with it) at the end.</summary>
         public static void WithMainForm(Func<MainForm, Task> body, int timeoutSeconds = 120)
         {
             Run(async () =>
             {
-                MainForm f = NewMainForm();
+                var f = new MainForm();
+                f.Show();
                 try { await body(f); }
                 finally
                 {

@@ -224,7 +224,7 @@ namespace CalibLightControl.Tests
 
         private static object ParseStatus(string reply)
         {
-            return typeof(WifiForm).GetMethod("ParseStatus", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).Invoke(null, new object[] { reply });
+            return Ui.Call(typeof(WifiForm), "ParseStatus", reply);
         }
 
         [Fact]
@@ -261,7 +261,7 @@ namespace CalibLightControl.Tests
                         Ui.Field<TextBox>(wf, "txtIp").Text = c[0];
                         Ui.Field<TextBox>(wf, "txtGw").Text = c[1];
                         var args = new object[3];
-                        bool ok = (bool)typeof(WifiForm).GetMethod("ReadStatic", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).Invoke(wf, args);
+                        bool ok = (bool)Ui.Call(wf, "ReadStatic", args);
                         Assert.Equal(c[2] == null, ok);
                         Assert.Equal(c[2], args[2]);
                     }
