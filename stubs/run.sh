@@ -8,7 +8,8 @@
 #   (access-point addresses 10.77.0.15 and .16, router addresses 10.77.1.50 and .51).
 # It starts the module stand-in (USB port /dev/ttyACM0, WiFi access point 10.77.0.15 port 80; it sees
 # the routers "home", password nicehome, and "office", password work1234, and gets 10.77.1.50), points
-# settings.ini's DefaultHost at it, then runs the command in clc-pc with the serial shim preloaded.
+# settings.ini's DefaultHost and, the first time, Host at it, then runs the command in clc-pc with the
+# serial shim preloaded.
 #   stubs/run.sh [--no-module | stand-in options --] command [args]
 # While it runs, the stand-in takes control lines (unplug, plug, silent, answer) from
 # stubs/bin/module.ctl, e.g.  echo unplug > stubs/bin/module.ctl
@@ -67,10 +68,12 @@ if [ $module = yes ]; then
         --networks "home/nicehome/-52/6/4;office/work1234/-71/11/4" "${opts[@]}" <> "$bin/module.ctl" > "$bin/module.log" 2>&1 &
     pid=$!
     for i in $(seq 50); do grep -q ready "$bin/module.log" 2>/dev/null && break; sleep 0.2; done
-    # the program's default module address (settings.ini DefaultHost) is the stand-in's access point
+    # the program's default module address (settings.ini DefaultHost) is the stand-in's access point,
+    # and so is the WiFi address field (Host) until settings.ini holds one
     conf=${XDG_CONFIG_HOME:-$HOME/.config}/CalibLightControl
     mkdir -p "$conf"; touch "$conf/settings.ini"
     sed -i '/^DefaultHost=/d' "$conf/settings.ini"; echo DefaultHost=10.77.0.15 >> "$conf/settings.ini"
+    grep -q '^Host=' "$conf/settings.ini" || echo Host=10.77.0.15 >> "$conf/settings.ini"
 fi
 status=0
 ip netns exec clc-pc env LD_PRELOAD="$bin/ptyshim.so" MONO_IOMAP=all "$@" || status=$?
