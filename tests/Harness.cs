@@ -110,7 +110,7 @@ namespace CalibLightControl.Tests
             Control c = root.Controls.Find(name, true).Single();
             for (Control p = c.Parent; p != null; p = p.Parent)
                 if (p is TabPage) ((TabControl)p.Parent).SelectedTab = (TabPage)p;
-            c.BeginInvoke(new Action(() => ((IButtonControl)c).PerformClick()));
+            Click(c);
         }
 
         public static void Click(Control c)
