@@ -107,7 +107,7 @@ namespace CalibLightControl.Tests
         /// </summary>
         public static void Click(Control root, string name)
         {
-            Control c = root.Controls.Find(name, true).Single();
+            Control c = Find<Control>(root, name);
             for (Control p = c.Parent; p != null; p = p.Parent)
                 if (p is TabPage) ((TabControl)p.Parent).SelectedTab = (TabPage)p;
             Click(c);
