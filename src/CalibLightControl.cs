@@ -411,14 +411,15 @@ namespace CalibLightControl
         }
 
         /// <summary>
-        /// Once busy ends, Use is enabled whenever an address is known.
+        /// Once busy ends, Use is enabled whenever an address is known that is not the host already
+        /// in use, as in ShowStatus.
         /// </summary>
         private void SetBusyUi(bool on)
         {
             busy = on;
             Cursor = on ? Cursors.WaitCursor : Cursors.Default;
             btnSave.Enabled = btnForget.Enabled = btnScan.Enabled = !on;
-            btnUse.Enabled = !on && SelectedAddress != null;
+            btnUse.Enabled = !on && SelectedAddress != null && !(link.IsWifi && SelectedAddress == ((CalibLightTcp)link).Host);
         }
 
         /// <summary>
