@@ -212,6 +212,8 @@ namespace CalibLightControl {
             if(MessageBox.Show(this, Lang.T("F_Confirm", Path.GetFileName(file), info.Name), Text, MessageBoxButtons.YesNo, MessageBoxIcon.Question)!=DialogResult.Yes) return;
 
             running = true;
+            // Cleared so that a run failing before the port search reports no port of an earlier run.
+            FinalPort = null;
             foreach(Control c in Controls) if(c!=txtLog && c!=progress) c.Enabled = false;
             Cursor = Cursors.WaitCursor;
             SetProgress(0);
