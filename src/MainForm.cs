@@ -684,6 +684,8 @@ public class MainForm : Form
             else
             {
                 ContextMenuStrip menu = new ContextMenuStrip();
+                // Disposed once closed, after the chosen item's click has run.
+                menu.Closed += (s2, e2) => BeginInvoke(new Action(menu.Dispose));
                 foreach (DiscoveredModule m in modules)
                 {
                     DiscoveredModule mod = m;
