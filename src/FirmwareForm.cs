@@ -386,7 +386,7 @@ namespace CalibLightControl {
             Log(Lang.T("F_Reading"));
             try{
                 using(CalibLightSerial s = new CalibLightSerial()){
-                    s.Connect(port, 115200);
+                    s.Connect(port, CalibLightSerial.DefaultBaudRate);
                     if(WaitReady(s, 4000)==null){ Log(Lang.T("F_NoAnswer")); return null; }
                     st.Mode  = CalibLightSerial.IntField(s.Query(":CGMO;#", 0, false), 0);
                     st.Open  = CalibLightSerial.IntField(s.Query(":CGAO;#", 0, false), 0);
@@ -425,7 +425,7 @@ namespace CalibLightControl {
             try{
                 using(CalibLightSerial s = new CalibLightSerial()){
                     Thread.Sleep(1000);
-                    s.Connect(port, 115200);
+                    s.Connect(port, CalibLightSerial.DefaultBaudRate);
                     Log(Lang.T("F_Waiting"));
                     // Waits up to 45 s for the new firmware to answer the version query, after a 1
                     // s pause before connecting.

@@ -71,7 +71,7 @@ public class MainForm : Form
             numAngle, numOpen, numClose, btnPosition, btnAngles, btnReadAngles, txtCommand, btnSend,
             btnQVersion, btnQDescription, btnQPosition, btnQMode, btnQTemp, btnWifiLocal };
 
-        cboBaud.Items.AddRange(new object[] { 115200, 9600, 19200, 38400, 57600 });
+        cboBaud.Items.AddRange(new object[] { CalibLightSerial.DefaultBaudRate, 9600, 19200, 38400, 57600 });
         cboBaud.SelectedIndex = 0;
         cboMode.DropDownWidth = 340;
 
@@ -734,7 +734,7 @@ public class MainForm : Form
             rbWifi.Checked = true;
             // Adresse choisie sur le réseau local, port 80
             txtHost.Text = selected;
-            numTcpPort.Value = 80;
+            numTcpPort.Value = CalibLightTcp.DefaultPort;
             string other = CalibLightTcp.OtherSubnet(selected);
             // When OtherSubnet returns a value, no connection is attempted; only the message
             // naming both addresses is shown.
@@ -743,7 +743,7 @@ public class MainForm : Form
                 MessageBox.Show(this, Lang.T("OnRouter", selected, other), Text, MessageBoxButtons.OK, MessageBoxIcon.Information);
                 UpdateLinkUi();
             }
-            else await ConnectWifiAsync(selected, 80);
+            else await ConnectWifiAsync(selected, CalibLightTcp.DefaultPort);
         }
     }
 
@@ -1228,7 +1228,7 @@ public class MainForm : Form
         // btnConnect
         //
         btnConnect.UseVisualStyleBackColor = false;
-        btnConnect.BackColor = Color.FromArgb(200, 40, 40);
+        btnConnect.BackColor = DisconnectedColor;
         btnConnect.Font = new Font("Segoe UI", 10f, FontStyle.Bold, GraphicsUnit.Point, 0);
         btnConnect.ForeColor = Color.White;
         btnConnect.Location = new Point(8, 5);
@@ -1433,7 +1433,7 @@ public class MainForm : Form
         //
         numTcpPort.Maximum = 65535;
         numTcpPort.Minimum = 1;
-        numTcpPort.Value = 80;
+        numTcpPort.Value = CalibLightTcp.DefaultPort;
         numTcpPort.Location = new Point(268, 88);
         numTcpPort.Name = "numTcpPort";
         numTcpPort.Size = new Size(64, 23);
@@ -2048,7 +2048,7 @@ public class MainForm : Form
         }
         string host = txtHost.Text.Trim();
         int port = (int)numTcpPort.Value;
-        return "WiFi " + (host.Length > 0 ? host : "?") + (port != 80 ? ":" + port : "");
+        return "WiFi " + (host.Length > 0 ? host : "?") + (port != CalibLightTcp.DefaultPort ? ":" + port : "");
     }
 
     /// <summary>
