@@ -224,11 +224,11 @@ namespace CalibLightControl
                     foreach (var nic in System.Net.NetworkInformation.NetworkInterface.GetAllNetworkInterfaces())
                     {
                         if (nic.OperationalStatus != System.Net.NetworkInformation.OperationalStatus.Up) continue;
-                        foreach (var gwI in nic.GetIPProperties().GatewayAddresses)
+                        foreach (var gateway in nic.GetIPProperties().GatewayAddresses)
                         {
-                            byte[] g = gwI.Address.GetAddressBytes();
+                            byte[] g = gateway.Address.GetAddressBytes();
                             if (g.Length != 4 || (g[0] == 192 && g[1] == 168 && g[2] == 4) || g[0] == 0) continue;
-                            txtGw.Text = gwI.Address.ToString();
+                            txtGw.Text = gateway.Address.ToString();
                             if (txtIp.Text.Length == 0) txtIp.Text = g[0] + "." + g[1] + "." + g[2] + ".200";
                             return;
                         }

@@ -439,19 +439,19 @@ namespace CalibLightControl
         {
             connected = true;
             failures = 0;
-            string chip;
+            string ver;
             // The link only counts as connected if the module answers :IVE3;# with a :WVE3; frame.
             // Anything else clears connected and throws, quoting at most 60 characters of the
             // first line.
-            try { chip = Exchange(":IVE3;#", 3000); }
+            try { ver = Exchange(":IVE3;#", 3000); }
             catch { connected = false; throw; }
-            if (!chip.StartsWith(":WVE3;"))
+            if (!ver.StartsWith(":WVE3;"))
             {
                 connected = false;
-                string head = chip.Split('\n')[0].Trim();
+                string head = ver.Split('\n')[0].Trim();
                 throw new IOException(Lang.T("E_NotCalibLight", head.Length > 60 ? head.Substring(0, 60) : head));
             }
-            return chip;
+            return ver;
         }
 
         public void Disconnect()

@@ -582,9 +582,9 @@ public class MainForm : Form
     }
 
     /// <summary>Lit l'état du boîtier : lecture seule, n'envoie que des requêtes.</summary>
-    private async Task ReadStateAsync(bool withVersion = true)
+    private async Task ReadStateAsync(bool withDescription = true)
     {
-        if (withVersion) await QueryAsync(":IDE3;#", false);
+        if (withDescription) await QueryAsync(":IDE3;#", false);
         await QueryAsync(":CGMO;#", false);
         await QueryAsync(":CGAO;#", false);
         await QueryAsync(":CGAF;#", false);
