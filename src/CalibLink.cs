@@ -124,11 +124,10 @@ namespace CalibLightControl
             // Sorting by the digits in the name puts COM10 after COM9, where a plain string sort
             // would not. Names without digits go last. A port with no WMI match gets an empty
             // description.
-            var list = names
+            return names
                 .OrderBy(n => PortNumber(n))
                 .Select(n => new PortInfo(n, descr.ContainsKey(n) ? descr[n] : ""))
                 .ToList();
-            return list;
         }
 
         private static int PortNumber(string name)

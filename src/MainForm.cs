@@ -686,9 +686,8 @@ public class MainForm : Form
                 ContextMenuStrip menu = new ContextMenuStrip();
                 // Disposed once closed, after the chosen item's click has run.
                 menu.Closed += (s2, e2) => BeginInvoke(new Action(menu.Dispose));
-                foreach (DiscoveredModule m in modules)
+                foreach (DiscoveredModule mod in modules)
                 {
-                    DiscoveredModule mod = m;
                     Log(Lang.T("CalibLightFound", mod + "  " + mod.Mac));
                     menu.Items.Add(mod + "  " + mod.Mac, null, (s2, e2) =>
                     {
