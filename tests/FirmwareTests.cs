@@ -34,7 +34,7 @@ namespace CalibLightControl.Tests
         private static Task<Form> OpenFirmware(MainForm f) { return Ui.Open<FirmwareForm>(f, "btnFirmware"); }
 
         [Fact]
-        public void J24_SetupChoosesThePort_ProposesTheNewestFile_BrowseNotesANewerOne_FindsBossac()
+        public void SetupChoosesThePort_ProposesTheNewestFile_BrowseNotesANewerOne_FindsBossac()
         {
             string last = Path.Combine(Ui.Config, "fw-last"), empty = Path.Combine(Ui.Config, "fw-empty");
             string beside = Path.Combine(Path.GetDirectoryName(Application.ExecutablePath), "Firmware");
@@ -90,7 +90,7 @@ namespace CalibLightControl.Tests
         }
 
         [Fact]
-        public void J25_ProgramKeepsTheSettings_MainWindowReconnects_MissingThingsGiveTheirBoxes()
+        public void ProgramKeepsTheSettings_MainWindowReconnects_MissingThingsGiveTheirBoxes()
         {
             string dir = Path.Combine(Ui.Config, "fw-flash");
             string v160 = Image(dir, "Tormerel_4_33_iot_v1.6.0.bin", "1.6.0"), v141 = Image(dir, "Tormerel_4_33_iot_v1.4.1.bin", "1.4.1");

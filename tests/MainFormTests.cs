@@ -16,7 +16,7 @@ namespace CalibLightControl.Tests
         private static T Get<T>(Control f, string name) where T : Control { return Ui.Find<T>(f, name); }
 
         [Fact]
-        public void J1_StartsWithThreeTabsInTheSavedLanguage()
+        public void StartsWithThreeTabsInTheSavedLanguage()
         {
             foreach (var lang in new[] { new[] { "en", "Control", "Connection", "Settings" }, new[] { "fr", "Contrôle", "Connexion", "Configuration" } })
             {
@@ -34,7 +34,7 @@ namespace CalibLightControl.Tests
         }
 
         [Fact]
-        public void J2_RefreshSortsPortsByNumber_KeepsTheChoice_SaysWhenThereIsNone()
+        public void RefreshSortsPortsByNumber_KeepsTheChoice_SaysWhenThereIsNone()
         {
             Ui.WriteSettings();
             var nine = new StandIn("--serial", "/dev/ttyACM9");
@@ -55,7 +55,7 @@ namespace CalibLightControl.Tests
         }
 
         [Fact]
-        public void J3_UsbConnectReadsTheState_SilentPortSaysSo_UnopenablePortGivesTheBox()
+        public void UsbConnectReadsTheState_SilentPortSaysSo_UnopenablePortGivesTheBox()
         {
             using (var module = new StandIn("--mode", "1"))
             {
@@ -92,7 +92,7 @@ namespace CalibLightControl.Tests
         }
 
         [Fact]
-        public void J4_WifiConnectChecksTheModule_ThenPollsThePosition()
+        public void WifiConnectChecksTheModule_ThenPollsThePosition()
         {
             Ui.WriteSettings(Wifi, Host);
             using (new StandIn("--serial", "none", "--ap", "10.77.0.15", "--description", "Tormerel 4 - Calibration module"))
@@ -121,7 +121,7 @@ namespace CalibLightControl.Tests
         }
 
         [Fact]
-        public void J5_FailedWifiConnectGivesTheDiagnosis()
+        public void FailedWifiConnectGivesTheDiagnosis()
         {
             Ui.WriteSettings();
             Ui.WithMainForm(async f =>
@@ -139,7 +139,7 @@ namespace CalibLightControl.Tests
         }
 
         [Fact]
-        public void J6_SearchFillsTheAddress_OffersAMenuForSeveral_SaysWhenNone()
+        public void SearchFillsTheAddress_OffersAMenuForSeveral_SaysWhenNone()
         {
             Ui.WriteSettings(Wifi);
             Ui.WithMainForm(async f =>
@@ -169,7 +169,7 @@ namespace CalibLightControl.Tests
         }
 
         [Fact]
-        public void J7_DisconnectAndLostLinks()
+        public void DisconnectAndLostLinks()
         {
             using (var module = new StandIn("--ap", "10.77.0.15"))
             {
@@ -203,7 +203,7 @@ namespace CalibLightControl.Tests
         }
 
         [Fact]
-        public void J8_PositionsFollowTheMode_HighlightTheCurrentOne_AndAreNotResent()
+        public void PositionsFollowTheMode_HighlightTheCurrentOne_AndAreNotResent()
         {
             using (new StandIn())
             {
@@ -225,7 +225,7 @@ namespace CalibLightControl.Tests
         }
 
         [Fact]
-        public void J9_ChangeModeIsReadBack()
+        public void ChangeModeIsReadBack()
         {
             using (new StandIn())
             {
@@ -244,7 +244,7 @@ namespace CalibLightControl.Tests
         }
 
         [Fact]
-        public void J10_MoveServos_ARefusedAngleIsSaid()
+        public void MoveServos_ARefusedAngleIsSaid()
         {
             using (new StandIn())
             {
@@ -266,7 +266,7 @@ namespace CalibLightControl.Tests
         }
 
         [Fact]
-        public void J11_SaveAnglesAndReadThemBack()
+        public void SaveAnglesAndReadThemBack()
         {
             using (new StandIn())
             {
@@ -287,7 +287,7 @@ namespace CalibLightControl.Tests
         }
 
         [Fact]
-        public void J12_CustomCommands_SendOrEnter_EmptyGivesTheBox_WifiCommandsAsk()
+        public void CustomCommands_SendOrEnter_EmptyGivesTheBox_WifiCommandsAsk()
         {
             using (new StandIn())
             {
@@ -316,7 +316,7 @@ namespace CalibLightControl.Tests
         }
 
         [Fact]
-        public void J13_InformationButtonsUpdateTheirLabels()
+        public void InformationButtonsUpdateTheirLabels()
         {
             using (new StandIn("--ap", "10.77.0.15"))
             {
@@ -343,7 +343,7 @@ namespace CalibLightControl.Tests
         }
 
         [Fact]
-        public void J14_HelpFromTheButtonAndF1()
+        public void HelpFromTheButtonAndF1()
         {
             Ui.WriteSettings();
             Ui.WithMainForm(async f =>
@@ -359,7 +359,7 @@ namespace CalibLightControl.Tests
         }
 
         [Fact]
-        public void J15_LanguageAppliesAtOnceAndIsRemembered()
+        public void LanguageAppliesAtOnceAndIsRemembered()
         {
             Ui.WriteSettings("Lang=en");
             try
@@ -378,7 +378,7 @@ namespace CalibLightControl.Tests
         }
 
         [Fact]
-        public void J16_ConsoleHidesShowsClearsColoursAndTrims()
+        public void ConsoleHidesShowsClearsColoursAndTrims()
         {
             Ui.WriteSettings();
             Ui.WithMainForm(async f =>
@@ -414,7 +414,7 @@ namespace CalibLightControl.Tests
         }
 
         [Fact]
-        public void J17_SettingsAreRestoredAtTheNextStart()
+        public void SettingsAreRestoredAtTheNextStart()
         {
             using (new StandIn())
             {

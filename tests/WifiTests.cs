@@ -27,7 +27,7 @@ namespace CalibLightControl.Tests
         }
 
         [Fact]
-        public void J18_StatusShowsStateAndReason_OverWifiTheMacIsRemembered_OldFirmwareIsSaid()
+        public void StatusShowsStateAndReason_OverWifiTheMacIsRemembered_OldFirmwareIsSaid()
         {
             using (new StandIn(With("--saved", "home/wrong")))
             {
@@ -65,7 +65,7 @@ namespace CalibLightControl.Tests
         }
 
         [Fact]
-        public void J19_ScanListsDecodedNetworksOnce_AddsSavedOnes_SaysWhenNoneOrFailed()
+        public void ScanListsDecodedNetworksOnce_AddsSavedOnes_SaysWhenNoneOrFailed()
         {
             Ui.WriteSettings(Usb);
             WifiStore.Save(new SavedWifi { Ssid = "office", Password = "pw" });
@@ -98,7 +98,7 @@ namespace CalibLightControl.Tests
         }
 
         [Fact]
-        public void J20_SaveChecksTheFields_StoresTheNetwork_AndFollowsTheRestartOverUsb()
+        public void SaveChecksTheFields_StoresTheNetwork_AndFollowsTheRestartOverUsb()
         {
             using (new StandIn(Home))
             {
@@ -134,7 +134,7 @@ namespace CalibLightControl.Tests
         }
 
         [Fact]
-        public void J21_ForgetClearsTheRouterAndFollowsTheRestart()
+        public void ForgetClearsTheRouterAndFollowsTheRestart()
         {
             using (new StandIn(With("--saved", "home/secret")))
             {
@@ -159,7 +159,7 @@ namespace CalibLightControl.Tests
         }
 
         [Fact]
-        public void J22_UseThisAddressConnectsToTheRouterAddress_OrSaysThePcIsElsewhere()
+        public void UseThisAddressConnectsToTheRouterAddress_OrSaysThePcIsElsewhere()
         {
             using (new StandIn(Home))
             {
@@ -196,7 +196,7 @@ namespace CalibLightControl.Tests
         }
 
         [Fact]
-        public void J23_ApplySaved_FillsAKnownNetwork_ClearsWhatItFilled_KeepsATypedPassword()
+        public void ApplySaved_FillsAKnownNetwork_ClearsWhatItFilled_KeepsATypedPassword()
         {
             using (new StandIn(Home))
             {
