@@ -29,8 +29,6 @@ namespace CalibLightControl.Tests
             return file;
         }
 
-        private static T F<T>(Form d, string name) { return Ui.Field<T>(d, name); }
-
         private static Task<Form> OpenFirmware(MainForm f) { return Ui.Open<FirmwareForm>(f, "btnFirmware"); }
 
         [Fact]
@@ -52,26 +50,26 @@ namespace CalibLightControl.Tests
                     Ui.WithMainForm(async f =>
                     {
                         Form d = await OpenFirmware(f);
-                        var ports = F<ComboBox>(d, "cboPort");
+                        var ports = Ui.Field<ComboBox>(d, "cboPort");
                         Assert.Equal(new[] { "/dev/ttyACM0", "/dev/ttyACM3" }, ports.Items.Cast<PortInfo>().Select(p => p.Name));
                         Assert.Equal("/dev/ttyACM3", ((PortInfo)ports.SelectedItem).Name);
-                        Assert.Equal(newest, F<TextBox>(d, "txtFile").Text);
-                        Assert.StartsWith("Firmware 1.10.0 - 3 KB - ", F<Label>(d, "lblFileInfo").Text);
-                        Assert.Contains("bossac : " + Path.Combine(Ui.Config, "data", "Arduino15"), F<TextBox>(d, "txtLog").Text);
+                        Assert.Equal(newest, Ui.Field<TextBox>(d, "txtFile").Text);
+                        Assert.StartsWith("Firmware 1.10.0 - 3 KB - ", Ui.Field<Label>(d, "lblFileInfo").Text);
+                        Assert.Contains("bossac : " + Path.Combine(Ui.Config, "data", "Arduino15"), Ui.Field<TextBox>(d, "txtLog").Text);
 
-                        Ui.Click(F<Button>(d, "btnBrowse"));
+                        Ui.Click(Ui.Field<Button>(d, "btnBrowse"));
                         Form browse = null;
                         await Ui.Until(() => (browse = Application.OpenForms.Cast<Form>().FirstOrDefault(x => x.GetType().Name == "DialogForm" && x.Visible)) != null);
                         var all = browse.Controls.Cast<Control>().SelectMany(c => new[] { c }.Concat(c.Controls.Cast<Control>())).ToList();
                         all.OfType<ComboBox>().First(c => c.DropDownStyle == ComboBoxStyle.DropDown && c.GetType() == typeof(ComboBox)).Text = Path.Combine(last, "Tormerel_4_33_iot_v1.9.0.bin");
                         Ui.Click(all.OfType<Button>().First(b => b.Text.Replace("&", "") == "Open"));
-                        await Ui.Until(() => F<TextBox>(d, "txtLog").Text.Contains(Lang.T("F_Newer", "Tormerel_4_33_iot_v1.10.0.bin")));
-                        Assert.Equal(Path.Combine(last, "Tormerel_4_33_iot_v1.9.0.bin"), F<TextBox>(d, "txtFile").Text);
+                        await Ui.Until(() => Ui.Field<TextBox>(d, "txtLog").Text.Contains(Lang.T("F_Newer", "Tormerel_4_33_iot_v1.10.0.bin")));
+                        Assert.Equal(Path.Combine(last, "Tormerel_4_33_iot_v1.9.0.bin"), Ui.Field<TextBox>(d, "txtFile").Text);
                         await Ui.Close(d);
 
                         typeof(MainForm).GetField("firmwareFolder", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(f, empty);
                         d = await OpenFirmware(f);
-                        Assert.Equal(shipped, F<TextBox>(d, "txtFile").Text);
+                        Assert.Equal(shipped, Ui.Field<TextBox>(d, "txtFile").Text);
                         await Ui.Close(d);
                     });
                 }
@@ -81,12 +79,12 @@ namespace CalibLightControl.Tests
 
         private static async Task<string> Flash(Form d, string file)
         {
-            F<TextBox>(d, "txtFile").Text = file;
-            Ui.Click(F<Button>(d, "btnFlash"));
+            Ui.Field<TextBox>(d, "txtFile").Text = file;
+            Ui.Click(Ui.Field<Button>(d, "btnFlash"));
             Assert.Equal(Lang.T("F_Confirm", Path.GetFileName(file), "/dev/ttyACM0"), await Ui.Answer(DialogResult.Yes));
             string done = await Ui.Answer(DialogResult.OK, 120000);
-            Assert.True(done == Lang.T("F_Done"), F<TextBox>(d, "txtLog").Text);
-            return F<TextBox>(d, "txtLog").Text;
+            Assert.True(done == Lang.T("F_Done"), Ui.Field<TextBox>(d, "txtLog").Text);
+            return Ui.Field<TextBox>(d, "txtLog").Text;
         }
 
         [Fact]
@@ -111,7 +109,7 @@ namespace CalibLightControl.Tests
                         Lang.T("F_OnPort", "/dev/ttyACM0"), Lang.T("F_NewFw", "1.6.0"), Lang.T("F_RestoreMode", 3, ":IMES;mode 3 enregistre;#"),
                         Lang.T("F_RestoreBox", "home", ":WSET;OK;#"), Lang.T("F_RejoinBox") })
                         Assert.Contains(line, log);
-                    Assert.Equal(100, F<ProgressBar>(d, "progress").Value);
+                    Assert.Equal(100, Ui.Field<ProgressBar>(d, "progress").Value);
                     module.Expect("restarted");
                     await Ui.Close(d);
                     await Ui.Until(() => Ui.Find<Label>(f, "lblDevice").Text.Contains("Firmware 1.6.0") && Ui.Find<Label>(f, "lblMode").Text == Lang.T("Mode3"));
@@ -121,7 +119,7 @@ namespace CalibLightControl.Tests
                     d = await OpenFirmware(f);
                     Assert.Contains(Lang.T("F_RestoreCswi", "home", ":IMES;WiFi home enregistre, redemarrage;#"), await Flash(d, v141));
                     module.Expect("restarted");
-                    Ui.Click(F<Button>(d, "btnRefresh"));
+                    Ui.Click(Ui.Field<Button>(d, "btnRefresh"));
                     await Task.Delay(300);
 
                     foreach (var c in new[] { Tuple.Create(Image(dir, "odd.bin"), "F_OddName"), Tuple.Create(dir + "/none.bin", "F_ChooseBin"), Tuple.Create(v141, "F_NoBossac"), Tuple.Create(v141, "F_ChoosePort") })
@@ -130,10 +128,10 @@ namespace CalibLightControl.Tests
                         if (c.Item2 == "F_ChoosePort")
                         {
                             module.Control("unplug");
-                            Ui.Click(F<Button>(d, "btnRefresh"));
+                            Ui.Click(Ui.Field<Button>(d, "btnRefresh"));
                         }
-                        F<TextBox>(d, "txtFile").Text = c.Item1;
-                        Ui.Click(F<Button>(d, "btnFlash"));
+                        Ui.Field<TextBox>(d, "txtFile").Text = c.Item1;
+                        Ui.Click(Ui.Field<Button>(d, "btnFlash"));
                         Assert.Equal(Lang.T(c.Item2), await Ui.Answer(DialogResult.No));
                         if (c.Item2 == "F_NoBossac") File.Move(Bossac + ".away", Bossac);
                     }

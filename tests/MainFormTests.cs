@@ -13,8 +13,6 @@ namespace CalibLightControl.Tests
     {
         private const string Usb = "Port=/dev/ttyACM0", Wifi = "Link=WiFi", Host = "Host=10.77.0.15";
 
-        private static T Get<T>(Control f, string name) where T : Control { return Ui.Find<T>(f, name); }
-
         [Fact]
         public void StartsWithThreeTabsInTheSavedLanguage()
         {
@@ -24,7 +22,7 @@ namespace CalibLightControl.Tests
                 Ui.WithMainForm(async f =>
                 {
                     await Task.Delay(100);
-                    var tabs = Get<TabControl>(f, "tabMain").TabPages.Cast<TabPage>().Select(t => t.Text).ToArray();
+                    var tabs = Ui.Find<TabControl>(f, "tabMain").TabPages.Cast<TabPage>().Select(t => t.Text).ToArray();
                     Assert.Equal(lang.Skip(1).ToArray(), tabs);
                     Assert.Equal("CalibLight Control V1.3.3", f.Text);
                     Assert.Contains("CalibLight Control V1.3.3", Ui.Console(f));
@@ -41,7 +39,7 @@ namespace CalibLightControl.Tests
             var ten = new StandIn("--serial", "/dev/ttyACM10");
             Ui.WithMainForm(async f =>
             {
-                var ports = Get<ComboBox>(f, "cboPort");
+                var ports = Ui.Find<ComboBox>(f, "cboPort");
                 Assert.Equal(new[] { "/dev/ttyACM9", "/dev/ttyACM10" }, ports.Items.Cast<PortInfo>().Select(p => p.Name));
                 ports.SelectedIndex = 1;
                 Ui.Click(f, "btnRefresh");
@@ -68,25 +66,25 @@ namespace CalibLightControl.Tests
                     foreach (string sent in new[] { ":IVE3;#", ":IDE3;#", ":CGMO;#", ":CGAO;#", ":CGAF;#", ":CFIL;#" })
                         Assert.True((at = log.IndexOf("> " + sent, at)) > 0, sent);
                     Assert.Contains(Lang.T("ConnectedToBaud", "/dev/ttyACM0", 115200), log);
-                    Assert.Equal("CalibLight - Arduino nano 33 IoT  -  Firmware 1.5.0 (protocol 3)", Get<Label>(f, "lblDevice").Text);
-                    Assert.Equal(Lang.T("Mode1"), Get<Label>(f, "lblMode").Text);
-                    Assert.Equal(30, Get<NumericUpDown>(f, "numOpen").Value);
-                    Assert.Equal(150, Get<NumericUpDown>(f, "numClose").Value);
-                    Assert.True(Get<Button>(f, "btnFil0").Font.Bold);
+                    Assert.Equal("CalibLight - Arduino nano 33 IoT  -  Firmware 1.5.0 (protocol 3)", Ui.Find<Label>(f, "lblDevice").Text);
+                    Assert.Equal(Lang.T("Mode1"), Ui.Find<Label>(f, "lblMode").Text);
+                    Assert.Equal(30, Ui.Find<NumericUpDown>(f, "numOpen").Value);
+                    Assert.Equal(150, Ui.Find<NumericUpDown>(f, "numClose").Value);
+                    Assert.True(Ui.Find<Button>(f, "btnFil0").Font.Bold);
 
                     Ui.Click(f, "btnConnect");
                     await Ui.Until(() => Ui.Console(f).Contains(Lang.T("Disconnected")));
-                    Get<ComboBox>(f, "cboBaud").SelectedItem = 9600;
+                    Ui.Find<ComboBox>(f, "cboBaud").SelectedItem = 9600;
                     Ui.Click(f, "btnConnect");
                     await Ui.Until(() => Ui.Console(f).Contains(Lang.T("UsbNoAnswer")), 10000);
-                    Assert.Equal(Lang.T("Disconnect"), Get<Button>(f, "btnConnect").Text);
+                    Assert.Equal(Lang.T("Disconnect"), Ui.Find<Button>(f, "btnConnect").Text);
 
                     Ui.Click(f, "btnConnect");
                     module.Control("unplug");
                     await Task.Delay(300);
                     Ui.Click(f, "btnConnect");
                     Assert.StartsWith(Lang.T("CannotOpen", "/dev/ttyACM0", "").Substring(0, 20), await Ui.Answer());
-                    Assert.Equal(Lang.T("Connect"), Get<Button>(f, "btnConnect").Text);
+                    Assert.Equal(Lang.T("Connect"), Ui.Find<Button>(f, "btnConnect").Text);
                 });
             }
         }
@@ -103,19 +101,19 @@ namespace CalibLightControl.Tests
                     Assert.Contains(Lang.T("ConnectedWifi", "10.77.0.15"), log);
                     Assert.Contains("< :WVE3;1.5.0;3;#", log);
                     Assert.Contains(Lang.T("IsTormerel4"), log);
-                    Assert.Equal(Lang.T("Mode2"), Get<Label>(f, "lblMode").Text);
+                    Assert.Equal(Lang.T("Mode2"), Ui.Find<Label>(f, "lblMode").Text);
 
                     // a position changed outside the program shows up with the 5 s poll
                     Assert.Equal(":CFIL;4;#", new CalibLightTcp("10.77.0.15", 80).Exchange(":FIL4;#", 3000));
                     await Ui.Until(() => Ui.Console(f).Contains(Lang.T("CurrentPosition", 4)), 8000);
-                    Assert.True(Get<Button>(f, "btnFil4").Font.Bold);
+                    Assert.True(Ui.Find<Button>(f, "btnFil4").Font.Bold);
                 });
         }
 
         private static async Task<string> FailedConnect(MainForm f, string host)
         {
-            Get<RadioButton>(f, "rbWifi").Checked = true;
-            Get<TextBox>(f, "txtHost").Text = host;
+            Ui.Find<RadioButton>(f, "rbWifi").Checked = true;
+            Ui.Find<TextBox>(f, "txtHost").Text = host;
             Ui.Click(f, "btnConnect");
             return await Ui.Answer(DialogResult.OK, 30000);
         }
@@ -134,7 +132,7 @@ namespace CalibLightControl.Tests
                     Assert.EndsWith(Lang.T("DiagAlpaca", "10.77.1.50:11111 (CalibLight Alpaca)"), await FailedConnect(f, "10.77.1.50"));
                 using (new StandIn("--serial", "none", "--ap", "10.77.0.15"))
                     Assert.EndsWith(Lang.T("DiagFound", "10.77.0.15"), await FailedConnect(f, "10.77.1.99"));
-                Assert.Equal("10.77.0.15", Get<TextBox>(f, "txtHost").Text);
+                Assert.Equal("10.77.0.15", Ui.Find<TextBox>(f, "txtHost").Text);
             }, 180);
         }
 
@@ -144,14 +142,14 @@ namespace CalibLightControl.Tests
             Ui.WriteSettings(Wifi);
             Ui.WithMainForm(async f =>
             {
-                var status = Get<Label>(f, "lblStatus");
+                var status = Ui.Find<Label>(f, "lblStatus");
                 Ui.Click(f, "btnSearch");
                 await Ui.Until(() => status.Text == Lang.T("NoneFound"));
                 using (new StandIn("--serial", "none", "--ap", "10.77.0.15"))
                 {
                     Ui.Click(f, "btnSearch");
                     await Ui.Until(() => status.Text.StartsWith(Lang.T("FoundOne", "")));
-                    Assert.Equal("10.77.0.15", Get<TextBox>(f, "txtHost").Text);
+                    Assert.Equal("10.77.0.15", Ui.Find<TextBox>(f, "txtHost").Text);
                     using (new StandIn("--serial", "none", "--ap", "10.77.0.16", "--router", "10.77.1.51", "--mac", "B0:00:00:00:00:02",
                         "--networks", "home/secret/-50/6/3", "--saved", "home/secret"))
                     {
@@ -161,7 +159,7 @@ namespace CalibLightControl.Tests
                         Assert.Equal(Lang.T("FoundMany", 2), status.Text);
                         Assert.Equal(2, menu.Items.Count);
                         menu.Items.Cast<ToolStripItem>().Single(i => i.Text.Contains("B0:00:00:00:00:02")).PerformClick();
-                        Assert.Equal("10.77.1.51", Get<TextBox>(f, "txtHost").Text);
+                        Assert.Equal("10.77.1.51", Ui.Find<TextBox>(f, "txtHost").Text);
                         Assert.StartsWith(Lang.T("Chosen", "10.77.1.51"), status.Text);
                     }
                 }
@@ -179,16 +177,16 @@ namespace CalibLightControl.Tests
                     await Ui.Connect(f);
                     Ui.Click(f, "btnConnect");
                     await Ui.Until(() => Ui.Console(f).Contains(Lang.T("Disconnected")));
-                    Assert.False(Get<Button>(f, "btnFil0").Enabled);
+                    Assert.False(Ui.Find<Button>(f, "btnFil0").Enabled);
 
                     await Ui.Connect(f);
                     module.Control("unplug");
                     await Ui.Until(() => Ui.Console(f).Contains(Lang.T("UsbLost", "")));
-                    Assert.Equal(Lang.T("Connect"), Get<Button>(f, "btnConnect").Text);
+                    Assert.Equal(Lang.T("Connect"), Ui.Find<Button>(f, "btnConnect").Text);
                     module.Control("plug");
 
-                    Get<RadioButton>(f, "rbWifi").Checked = true;
-                    Get<TextBox>(f, "txtHost").Text = "10.77.0.15";
+                    Ui.Find<RadioButton>(f, "rbWifi").Checked = true;
+                    Ui.Find<TextBox>(f, "txtHost").Text = "10.77.0.15";
                     await Ui.Connect(f);
                     module.Control("silent");
                     for (int i = 0; i < 3; i++)
@@ -197,7 +195,7 @@ namespace CalibLightControl.Tests
                         await Task.Delay(1500);
                     }
                     await Ui.Until(() => Ui.Console(f).Contains(Lang.T("WifiLost", Lang.T("E_NoMoreAnswer", "10.77.0.15"))));
-                    Assert.Equal(Lang.T("Connect"), Get<Button>(f, "btnConnect").Text);
+                    Assert.Equal(Lang.T("Connect"), Ui.Find<Button>(f, "btnConnect").Text);
                 });
             }
         }
@@ -211,12 +209,12 @@ namespace CalibLightControl.Tests
                 Ui.WithMainForm(async f =>
                 {
                     await Ui.Connect(f);
-                    Assert.True(Get<Button>(f, "btnFil2").Enabled && Get<Button>(f, "btnFil3").Enabled);
-                    Assert.False(Get<Button>(f, "btnFil5").Enabled);
+                    Assert.True(Ui.Find<Button>(f, "btnFil2").Enabled && Ui.Find<Button>(f, "btnFil3").Enabled);
+                    Assert.False(Ui.Find<Button>(f, "btnFil5").Enabled);
                     Ui.Click(f, "btnFil2");
                     await Ui.Until(() => Ui.Console(f).Contains("< :CFIL;2;#"));
-                    Assert.True(Get<Button>(f, "btnFil2").Font.Bold);
-                    Assert.False(Get<Button>(f, "btnFil0").Font.Bold);
+                    Assert.True(Ui.Find<Button>(f, "btnFil2").Font.Bold);
+                    Assert.False(Ui.Find<Button>(f, "btnFil0").Font.Bold);
                     Ui.Click(f, "btnFil2");
                     await Ui.Until(() => Ui.Console(f).Contains(Lang.T("AlreadyAt", 2)));
                     Assert.Equal(1, Ui.Count(Ui.Console(f), "> :FIL2;#"));
@@ -233,12 +231,12 @@ namespace CalibLightControl.Tests
                 Ui.WithMainForm(async f =>
                 {
                     await Ui.Connect(f);
-                    Get<ComboBox>(f, "cboMode").SelectedIndex = 0;
+                    Ui.Find<ComboBox>(f, "cboMode").SelectedIndex = 0;
                     Ui.Click(f, "btnMode");
-                    await Ui.Until(() => Get<Label>(f, "lblMode").Text == Lang.T("Mode1"));
+                    await Ui.Until(() => Ui.Find<Label>(f, "lblMode").Text == Lang.T("Mode1"));
                     Assert.Contains("> :CSMO;1;#", Ui.Console(f));
-                    Assert.True(Get<Button>(f, "btnFil5").Enabled);
-                    Assert.False(Get<Button>(f, "btnFil2").Enabled);
+                    Assert.True(Ui.Find<Button>(f, "btnFil5").Enabled);
+                    Assert.False(Ui.Find<Button>(f, "btnFil2").Enabled);
                 });
             }
         }
@@ -252,7 +250,7 @@ namespace CalibLightControl.Tests
                 Ui.WithMainForm(async f =>
                 {
                     await Ui.Connect(f);
-                    var angle = Get<NumericUpDown>(f, "numAngle");
+                    var angle = Ui.Find<NumericUpDown>(f, "numAngle");
                     angle.Value = 45;
                     Ui.Click(f, "btnPosition");
                     await Ui.Until(() => Ui.Console(f).Contains("< :CSPO;045;#"));
@@ -274,7 +272,7 @@ namespace CalibLightControl.Tests
                 Ui.WithMainForm(async f =>
                 {
                     await Ui.Connect(f);
-                    NumericUpDown open = Get<NumericUpDown>(f, "numOpen"), close = Get<NumericUpDown>(f, "numClose");
+                    NumericUpDown open = Ui.Find<NumericUpDown>(f, "numOpen"), close = Ui.Find<NumericUpDown>(f, "numClose");
                     open.Value = 40; close.Value = 140;
                     Ui.Click(f, "btnAngles");
                     await Ui.Until(() => Ui.Console(f).Contains("< :CRAF;140;#"));
@@ -295,7 +293,7 @@ namespace CalibLightControl.Tests
                 Ui.WithMainForm(async f =>
                 {
                     await Ui.Connect(f);
-                    var text = Get<TextBox>(f, "txtCommand");
+                    var text = Ui.Find<TextBox>(f, "txtCommand");
                     text.Text = "cgmo";
                     Ui.Click(f, "btnSend");
                     await Ui.Until(() => Ui.Console(f).Contains("> :CGMO;#") && text.Text == "");
@@ -328,16 +326,16 @@ namespace CalibLightControl.Tests
                     var other = new CalibLightTcp("10.77.0.15", 80);
                     other.Exchange(":CSMO;1;#", 3000);
                     other.Exchange(":FIL5;#", 6000);
-                    Get<Label>(f, "lblDevice").Text = "";
+                    Ui.Find<Label>(f, "lblDevice").Text = "";
                     foreach (string b in new[] { "btnQVersion", "btnQDescription", "btnQPosition", "btnQMode", "btnQTemp" })
                     {
                         Ui.Click(f, b);
                         await Task.Delay(400);
                     }
-                    await Ui.Until(() => Get<Label>(f, "lblTemp").Text == Lang.T("Temperature", "21.5"));
-                    Assert.Equal("CalibLight - Arduino nano 33 IoT  -  Firmware 1.5.0 (protocol 3)", Get<Label>(f, "lblDevice").Text);
-                    Assert.True(Get<Button>(f, "btnFil5").Font.Bold);
-                    Assert.Equal(Lang.T("Mode1"), Get<Label>(f, "lblMode").Text);
+                    await Ui.Until(() => Ui.Find<Label>(f, "lblTemp").Text == Lang.T("Temperature", "21.5"));
+                    Assert.Equal("CalibLight - Arduino nano 33 IoT  -  Firmware 1.5.0 (protocol 3)", Ui.Find<Label>(f, "lblDevice").Text);
+                    Assert.True(Ui.Find<Button>(f, "btnFil5").Font.Bold);
+                    Assert.Equal(Lang.T("Mode1"), Ui.Find<Label>(f, "lblMode").Text);
                 });
             }
         }
@@ -366,11 +364,11 @@ namespace CalibLightControl.Tests
             {
                 Ui.WithMainForm(async f =>
                 {
-                    Get<ComboBox>(f, "cboLanguage").SelectedIndex = 1;
+                    Ui.Find<ComboBox>(f, "cboLanguage").SelectedIndex = 1;
                     await Task.Delay(100);
-                    Assert.Equal("Contrôle", Get<TabControl>(f, "tabMain").TabPages[0].Text);
-                    Assert.StartsWith("Déconnecté", Get<Label>(f, "lblStatus").Text);
-                    Assert.Equal("Connecter", Get<Button>(f, "btnConnect").Text);
+                    Assert.Equal("Contrôle", Ui.Find<TabControl>(f, "tabMain").TabPages[0].Text);
+                    Assert.StartsWith("Déconnecté", Ui.Find<Label>(f, "lblStatus").Text);
+                    Assert.Equal("Connecter", Ui.Find<Button>(f, "btnConnect").Text);
                     Assert.Contains("Lang=fr", File.ReadAllText(Ui.SettingsFile));
                 });
             }
@@ -383,15 +381,15 @@ namespace CalibLightControl.Tests
             Ui.WriteSettings();
             Ui.WithMainForm(async f =>
             {
-                var console = Get<RichTextBox>(f, "rtbConsole");
+                var console = Ui.Find<RichTextBox>(f, "rtbConsole");
                 int width = f.Width;
                 Ui.Click(f, "btnConsole");
                 await Task.Delay(200);
-                Assert.False(Get<Panel>(f, "pnlConsole").Visible);
+                Assert.False(Ui.Find<Panel>(f, "pnlConsole").Visible);
                 Assert.True(f.Width < width - 300);
                 Ui.Click(f, "btnConsole");
                 await Task.Delay(200);
-                Assert.True(Get<Panel>(f, "pnlConsole").Visible);
+                Assert.True(Ui.Find<Panel>(f, "pnlConsole").Visible);
                 Assert.Equal(width, f.Width);
 
                 foreach (var line in new[] { ":IMES;mode 1 enregistre;#", ":IMES;commande inconnue XX;#", ":CRMO;2;#", "servos 150 -> 30" })
@@ -421,22 +419,22 @@ namespace CalibLightControl.Tests
                 Ui.WriteSettings("FirmwareFolder=/tmp/fw", "Lang=en");
                 Ui.WithMainForm(async f =>
                 {
-                    Get<ComboBox>(f, "cboBaud").SelectedItem = 57600;
-                    Get<RadioButton>(f, "rbWifi").Checked = true;
-                    Get<TextBox>(f, "txtHost").Text = "10.77.1.50";
-                    Get<NumericUpDown>(f, "numTcpPort").Value = 8080;
+                    Ui.Find<ComboBox>(f, "cboBaud").SelectedItem = 57600;
+                    Ui.Find<RadioButton>(f, "rbWifi").Checked = true;
+                    Ui.Find<TextBox>(f, "txtHost").Text = "10.77.1.50";
+                    Ui.Find<NumericUpDown>(f, "numTcpPort").Value = 8080;
                     Ui.Click(f, "btnConsole");
                     await Task.Delay(200);
                 });
                 Ui.WithMainForm(async f =>
                 {
                     await Task.Delay(200);
-                    Assert.Equal("/dev/ttyACM0", ((PortInfo)Get<ComboBox>(f, "cboPort").SelectedItem).Name);
-                    Assert.Equal(57600, Get<ComboBox>(f, "cboBaud").SelectedItem);
-                    Assert.True(Get<RadioButton>(f, "rbWifi").Checked);
-                    Assert.Equal("10.77.1.50", Get<TextBox>(f, "txtHost").Text);
-                    Assert.Equal(8080, Get<NumericUpDown>(f, "numTcpPort").Value);
-                    Assert.False(Get<Panel>(f, "pnlConsole").Visible);
+                    Assert.Equal("/dev/ttyACM0", ((PortInfo)Ui.Find<ComboBox>(f, "cboPort").SelectedItem).Name);
+                    Assert.Equal(57600, Ui.Find<ComboBox>(f, "cboBaud").SelectedItem);
+                    Assert.True(Ui.Find<RadioButton>(f, "rbWifi").Checked);
+                    Assert.Equal("10.77.1.50", Ui.Find<TextBox>(f, "txtHost").Text);
+                    Assert.Equal(8080, Ui.Find<NumericUpDown>(f, "numTcpPort").Value);
+                    Assert.False(Ui.Find<Panel>(f, "pnlConsole").Visible);
                     Assert.Equal("/tmp/fw", Ui.Field<string>(f, "firmwareFolder"));
                 });
             }

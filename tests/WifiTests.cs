@@ -16,13 +16,11 @@ namespace CalibLightControl.Tests
 
         private static string[] With(params string[] more) { return Home.Concat(more).ToArray(); }
 
-        private static T F<T>(Form wf, string name) { return Ui.Field<T>(wf, name); }
-
         /// <summary>Opens "Local WiFi..." and waits for the module's status.</summary>
         private static async Task<Form> OpenWifi(MainForm f)
         {
             Form wf = await Ui.Open<WifiForm>(f, "btnWifiLocal");
-            await Ui.Until(() => F<Label>(wf, "lblState").Text != "...");
+            await Ui.Until(() => Ui.Field<Label>(wf, "lblState").Text != "...");
             return wf;
         }
 
@@ -36,8 +34,8 @@ namespace CalibLightControl.Tests
                 {
                     await Ui.Connect(f);
                     Form wf = await OpenWifi(f);
-                    Assert.Equal(Lang.T("W_State3", "home", "\r\n" + Lang.T("W_Fail2") + " [15]"), F<Label>(wf, "lblState").Text);
-                    Assert.Equal("home", F<ComboBox>(wf, "cmbSsid").Text);
+                    Assert.Equal(Lang.T("W_State3", "home", "\r\n" + Lang.T("W_Fail2") + " [15]"), Ui.Field<Label>(wf, "lblState").Text);
+                    Assert.Equal("home", Ui.Field<ComboBox>(wf, "cmbSsid").Text);
                     await Ui.Close(wf);
 
                     Ui.Click(f, "btnConnect");
@@ -45,8 +43,8 @@ namespace CalibLightControl.Tests
                     Ui.Find<TextBox>(f, "txtHost").Text = "10.77.0.15";
                     await Ui.Connect(f);
                     wf = await OpenWifi(f);
-                    await Ui.Until(() => F<string>(wf, "moduleMac") != null);
-                    Assert.Equal("A8:61:0A:4C:00:01", F<string>(wf, "moduleMac"));
+                    await Ui.Until(() => Ui.Field<string>(wf, "moduleMac") != null);
+                    Assert.Equal("A8:61:0A:4C:00:01", Ui.Field<string>(wf, "moduleMac"));
                     await Ui.Close(wf);
                 });
             }
@@ -57,8 +55,8 @@ namespace CalibLightControl.Tests
                 {
                     await Ui.Connect(f);
                     Form wf = await OpenWifi(f);
-                    Assert.Equal(Lang.T("W_OldFw"), F<Label>(wf, "lblState").Text);
-                    Assert.False(F<Button>(wf, "btnSave").Enabled || F<Button>(wf, "btnScan").Enabled);
+                    Assert.Equal(Lang.T("W_OldFw"), Ui.Field<Label>(wf, "lblState").Text);
+                    Assert.False(Ui.Field<Button>(wf, "btnSave").Enabled || Ui.Field<Button>(wf, "btnScan").Enabled);
                     await Ui.Close(wf);
                 });
             }
@@ -75,9 +73,9 @@ namespace CalibLightControl.Tests
                     {
                         await Ui.Connect(f);
                         Form wf = await OpenWifi(f);
-                        var ssid = F<ComboBox>(wf, "cmbSsid");
-                        var state = F<Label>(wf, "lblState");
-                        Ui.Click(F<Button>(wf, "btnScan"));
+                        var ssid = Ui.Field<ComboBox>(wf, "cmbSsid");
+                        var state = Ui.Field<Label>(wf, "lblState");
+                        Ui.Click(Ui.Field<Button>(wf, "btnScan"));
                         if (networks.Length > 0)
                         {
                             await Ui.Until(() => state.Text == Lang.T("W_ScanFound", 2));
@@ -90,7 +88,7 @@ namespace CalibLightControl.Tests
                             Assert.Equal(new[] { "office" }, ssid.Items.Cast<string>());
                             module.Control("unplug");
                             await Task.Delay(500);
-                            Ui.Click(F<Button>(wf, "btnScan"));
+                            Ui.Click(Ui.Field<Button>(wf, "btnScan"));
                             await Ui.Until(() => state.Text == Lang.T("W_ScanFail0"));
                         }
                         await Ui.Close(wf);
@@ -107,24 +105,24 @@ namespace CalibLightControl.Tests
                 {
                     await Ui.Connect(f);
                     Form wf = await OpenWifi(f);
-                    var state = F<Label>(wf, "lblState");
+                    var state = Ui.Field<Label>(wf, "lblState");
                     Assert.Equal(Lang.T("W_State0"), state.Text);
-                    F<ComboBox>(wf, "cmbSsid").Text = new string('x', 33);
-                    Ui.Click(F<Button>(wf, "btnSave"));
+                    Ui.Field<ComboBox>(wf, "cmbSsid").Text = new string('x', 33);
+                    Ui.Click(Ui.Field<Button>(wf, "btnSave"));
                     await Ui.Until(() => state.Text == Lang.T("W_SsidTooLong"));
-                    F<ComboBox>(wf, "cmbSsid").Text = "home";
-                    F<TextBox>(wf, "txtPass").Text = "secret";
-                    F<CheckBox>(wf, "chkStatic").Checked = true;
-                    F<TextBox>(wf, "txtIp").Text = "10.77.1.51";
-                    F<TextBox>(wf, "txtGw").Text = "10.77.2.1";
-                    Ui.Click(F<Button>(wf, "btnSave"));
+                    Ui.Field<ComboBox>(wf, "cmbSsid").Text = "home";
+                    Ui.Field<TextBox>(wf, "txtPass").Text = "secret";
+                    Ui.Field<CheckBox>(wf, "chkStatic").Checked = true;
+                    Ui.Field<TextBox>(wf, "txtIp").Text = "10.77.1.51";
+                    Ui.Field<TextBox>(wf, "txtGw").Text = "10.77.2.1";
+                    Ui.Click(Ui.Field<Button>(wf, "btnSave"));
                     await Ui.Until(() => state.Text == Lang.T("W_IpNotInGw"));
-                    F<TextBox>(wf, "txtGw").Text = "10.77.1.1";
-                    Ui.Click(F<Button>(wf, "btnSave"));
+                    Ui.Field<TextBox>(wf, "txtGw").Text = "10.77.1.1";
+                    Ui.Click(Ui.Field<Button>(wf, "btnSave"));
                     Assert.Equal(Lang.T("W_ConfirmUsb", "home"), await Ui.Answer());
                     await Ui.Until(() => state.Text.StartsWith(Lang.T("W_State2", "home", "10.77.1.51", "-48").Substring(0, 20)), 60000);
                     Assert.Equal(Lang.T("W_State2", "home", "10.77.1.51", "-48"), state.Text);
-                    Assert.True(F<Button>(wf, "btnUse").Enabled);
+                    Assert.True(Ui.Field<Button>(wf, "btnUse").Enabled);
                     Assert.Contains(Lang.T("Reconnected", "/dev/ttyACM0"), Ui.Console(f));
                     SavedWifi saved = WifiStore.Find("home");
                     Assert.Equal(new[] { "secret", "10.77.1.51", "10.77.1.1" }, new[] { saved.Password, saved.StaticIp, saved.Gateway });
@@ -143,11 +141,11 @@ namespace CalibLightControl.Tests
                 {
                     await Ui.Connect(f);
                     Form wf = await OpenWifi(f);
-                    Assert.Equal("home", F<ComboBox>(wf, "cmbSsid").Text);
-                    Ui.Click(F<Button>(wf, "btnForget"));
+                    Assert.Equal("home", Ui.Field<ComboBox>(wf, "cmbSsid").Text);
+                    Ui.Click(Ui.Field<Button>(wf, "btnForget"));
                     Assert.Equal(Lang.T("W_ConfirmForget"), await Ui.Answer(DialogResult.Yes));
-                    await Ui.Until(() => F<Label>(wf, "lblState").Text == Lang.T("W_State0"), 60000);
-                    Assert.Equal("", F<ComboBox>(wf, "cmbSsid").Text);
+                    await Ui.Until(() => Ui.Field<Label>(wf, "lblState").Text == Lang.T("W_State0"), 60000);
+                    Assert.Equal("", Ui.Field<ComboBox>(wf, "cmbSsid").Text);
                     await Ui.Close(wf);
                 }, 180);
             }
@@ -168,12 +166,12 @@ namespace CalibLightControl.Tests
                 {
                     await Ui.Connect(f);
                     Form wf = await OpenWifi(f);
-                    F<ComboBox>(wf, "cmbSsid").Text = "home";
-                    F<TextBox>(wf, "txtPass").Text = "secret";
-                    Ui.Click(F<Button>(wf, "btnSave"));
+                    Ui.Field<ComboBox>(wf, "cmbSsid").Text = "home";
+                    Ui.Field<TextBox>(wf, "txtPass").Text = "secret";
+                    Ui.Click(Ui.Field<Button>(wf, "btnSave"));
                     Assert.Equal(Lang.T("W_ConfirmWifi", "home"), await Ui.Answer());
-                    await Ui.Until(() => F<Label>(wf, "lblState").Text == Lang.T("W_OnRouter", "10.77.1.50"), 60000);
-                    Ui.Click(F<Button>(wf, "btnUse"));
+                    await Ui.Until(() => Ui.Field<Label>(wf, "lblState").Text == Lang.T("W_OnRouter", "10.77.1.50"), 60000);
+                    Ui.Click(Ui.Field<Button>(wf, "btnUse"));
                     await Ui.Until(() => Ui.Console(f).Contains(Lang.T("ConnectedWifi", "10.77.1.50")));
                 }, 180);
             }
@@ -187,7 +185,7 @@ namespace CalibLightControl.Tests
                     {
                         await Ui.Connect(f);
                         Form wf = await OpenWifi(f);
-                        Ui.Click(F<Button>(wf, "btnUse"));
+                        Ui.Click(Ui.Field<Button>(wf, "btnUse"));
                         Assert.Equal(Lang.T("OnRouter", "10.77.1.50", "10.77.0.1"), await Ui.Answer());
                     });
                 }
@@ -207,9 +205,9 @@ namespace CalibLightControl.Tests
                 {
                     await Ui.Connect(f);
                     Form wf = await OpenWifi(f);
-                    ComboBox ssid = F<ComboBox>(wf, "cmbSsid");
-                    TextBox pass = F<TextBox>(wf, "txtPass"), ip = F<TextBox>(wf, "txtIp"), gw = F<TextBox>(wf, "txtGw");
-                    Func<string[]> fields = () => new[] { ssid.Text, pass.Text, ip.Text, gw.Text, F<CheckBox>(wf, "chkStatic").Checked.ToString() };
+                    ComboBox ssid = Ui.Field<ComboBox>(wf, "cmbSsid");
+                    TextBox pass = Ui.Field<TextBox>(wf, "txtPass"), ip = Ui.Field<TextBox>(wf, "txtIp"), gw = Ui.Field<TextBox>(wf, "txtGw");
+                    Func<string[]> fields = () => new[] { ssid.Text, pass.Text, ip.Text, gw.Text, Ui.Field<CheckBox>(wf, "chkStatic").Checked.ToString() };
                     Assert.Equal(new[] { "home", "secret", "10.77.1.51", "10.77.1.1", "True" }, fields());
                     ssid.Text = "other";
                     Assert.Equal(new[] { "other", "", "", "", "False" }, fields());
