@@ -406,12 +406,12 @@ namespace CalibLightControl {
                             st.Wifi = true; st.Ssid = creds.Substring(0, sep); st.Pwd = creds.Substring(sep+1);
                         }
                     }
-                    string ip = s.Query(":WGST;#", 0, false);
-                    if(ip!=null && ip.StartsWith(":WGST;")){
+                    string status = s.Query(":WGST;#", 0, false);
+                    if(status!=null && status.StartsWith(":WGST;")){
                         // Dropping the leading ':' puts "WGST" at index 0. At least 12 fields are
                         // needed, and field 8 == "1" selects the static IP, gateway and mask in
                         // fields 9-11.
-                        string[] f = ip.Substring(1).TrimEnd('#').Split(';');
+                        string[] f = status.Substring(1).TrimEnd('#').Split(';');
                         if(f.Length>11 && f[8]=="1"){ st.StaticIp=f[9]; st.StaticGw=f[10]; st.StaticMask=f[11]; }
                     }
                     Log(Lang.T("F_Settings", st.Mode, st.Open, st.Close,
