@@ -150,9 +150,16 @@ namespace CalibLightControl
                 default:
                     SetState(Lang.T("W_State0"), SystemColors.ControlText); break;
             }
-            // Any wireless link is cast to CalibLightTcp here. Use stays off when the reported
-            // address is the host already in use.
-            btnUse.Enabled = SelectedAddress != null && !(link.IsWifi && SelectedAddress == ((CalibLightTcp)link).Host);
+            btnUse.Enabled = CanUse;
+        }
+
+        /// <summary>
+        /// An address is known and it is not the host already in use. Any wireless link is cast to
+        /// CalibLightTcp here.
+        /// </summary>
+        private bool CanUse
+        {
+            get { return SelectedAddress != null && !(link.IsWifi && SelectedAddress == ((CalibLightTcp)link).Host); }
         }
 
         /// <summary>
@@ -411,15 +418,14 @@ namespace CalibLightControl
         }
 
         /// <summary>
-        /// Once busy ends, Use is enabled whenever an address is known that is not the host already
-        /// in use, as in ShowStatus.
+        /// Once busy ends, Use follows CanUse, as in ShowStatus.
         /// </summary>
         private void SetBusyUi(bool on)
         {
             busy = on;
             Cursor = on ? Cursors.WaitCursor : Cursors.Default;
             btnSave.Enabled = btnForget.Enabled = btnScan.Enabled = !on;
-            btnUse.Enabled = !on && SelectedAddress != null && !(link.IsWifi && SelectedAddress == ((CalibLightTcp)link).Host);
+            btnUse.Enabled = !on && CanUse;
         }
 
         /// <summary>
